@@ -1,0 +1,63 @@
+using Application;
+using Application.Dtos;
+using Microsoft.EntityFrameworkCore;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Application.Specifications;
+using Application.Queries;
+using Microsoft.Extensions.Logging;
+using Microsoft.Data.SqlClient;
+using Infrastructure.Shared;
+using Application.Models;
+using Application.Configuration;
+using Application.Interfaces;
+using Application.Interfaces.Services.ETL;
+using Application.Services.ETL;
+
+namespace Infrastructure.Persistence.Repositories
+{
+    public partial class EntityManagerAsync : IEntityManager
+    {
+        #region Other Asynchronous Methods
+        /// <summary>
+        /// Always returns a new empty list; the request is not read, so callers get no accounts
+        /// whatever they pass.
+        /// </summary>
+        public async Task<List<CollectionSearchResponseDto>> GetBadBalancesOnAccountCollectionAsync(VerifyPaymentQuery request)
+        {
+            return new();
+        }
+
+        public async Task<Response<List<PaymentDetails>>> UpdateCollectionReceitasPaymentDebtByFailrity(VerifyPaymentQuery request,
+            CancellationToken cancellationToken)
+        {
+            try
+            {
+                string apiBravo = await _integrationsManager.ExecuteAsync(request);
+                // Success is a substring test on the integration's reply, so any reply containing
+                // "200" anywhere counts as success.
+                if (apiBravo.Contains("200"))
+                {
+                    // Debt details are looked up by the request guid only after the integration
+                    // reports success.
+                    var responseResult = await GetReceitasDebtsPaymentByGuidAsync(request.guid);
+                    return responseResult;
+                }
+                else
+                {
+                    // A failed integration call yields a result with null data and the success
+                    // flag false; no exception is raised.
+                    return new Response<List<PaymentDetails>>(null, false, "An error has occurred in oeration. Verify on SoftExpert");
+                }
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+        }
+        #endregion
+    }
+}
