@@ -2,8 +2,6 @@ using Application.Dtos;
 using Application.Enums;
 using Application.Interfaces;
 using Hangfire;
-using Infrastructure.Persistence.Repositories.DapperRepository.Collections;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;

@@ -3,22 +3,17 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Application.AuditTrailsRequest;
 using Application.Dtos;
 using Application.Enums;
 using Application.Interfaces;
-using Application.Interfaces.ServiceBus;
 using Application.Models.Collections;
-using Application.PaymentNotificationRequest;
 using Application.PaymentNotificationResponses;
-using Application.Response;
 using AutoMapper;
 using Domain.Entities;
 using Hangfire;
 using Hangfire.Server;
 using Infrastructure.Shared.Helpers;
 using Microsoft.Extensions.Logging;
-using PaymentNotificationRequest;
 
 namespace Infrastructure.Persistence.Repositories
 {
@@ -219,13 +214,13 @@ namespace Infrastructure.Persistence.Repositories
                     {
                         CollectionReport = new ValidationResponse
                         {
-                            AmountPaid = x.AmountPaid,
+                            AmountPaid = x.Amount,
                             ReceiptNo = x.ReceiptNo,
                             RevenueCode = x.RevenueCode,
                             PayerName = x.PayerName,
                             PayerAddress = x.PayerAddress,
                             PayerId = x.PayerUtin,
-                            TaxPeriod = x.PeriodPaidFor
+                            TaxPeriod = x.PaymentPeriod
                         },
                         PaymentRefNumber = x.PaymentRefNumber,
                         StatusCode = entityStatus.StatusCode,

@@ -1,8 +1,4 @@
-using Application.Interface.Repositories;
 using Application.Models.RoadTaxesRequests;
-using Application.Models.SettingRequest;
-using Application.Models.ThirdParty;
-using Application.Validation;
 using AutoMapper;
 using Hangfire;
 using Infrastructure.Shared.Helpers;

@@ -1,17 +1,9 @@
 using Application.Models;
-using Application.Models.ComfortPay;
-using Application.Models.Email;
-using Application.Models.RoadTax;
 using Application.Models.RoadTaxesRequests;
-using Application.Models.VehiclePhotos;
-using Application.Models.VIS;
 using AutoMapper;
-using Domain.DTOs;
 using Domain.Entities;
 using Hangfire;
-using Infrastructure.Persistence.DatabaseContext;
 using Infrastructure.Shared.Helpers;
-using Infrastructure.Shared.Services;
 using Microsoft.EntityFrameworkCore;
 
 

@@ -1,12 +1,9 @@
 using System.Net.Http.Headers;
 using Application;
 using Application.Dtos;
-using Application.Interfaces.IRoadTaxes.IRoadTaxesService;
-using Application.Interfaces.IService;
 using Application.Models.RoadTaxesRequests;
 using AutoMapper;
 using Domain.Entities;
-using Infrastructure.Persistence.Interfaces;
 using Infrastructure.Shared.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
@@ -23,7 +20,7 @@ public partial class ServiceScheduler
     /// 100 rows, newest payment first. The method returns the MessageClass of the last step it ran,
     /// so a caller sees only the final item's outcome, not a summary of the batch.
     /// </summary>
-    public async Task<MessageClass> RollBackLogTransactionsPushingToRoadTaxesTbl(){
+    public async Task<MessageClass> PushAutoRegTransactionsBackLogToRoadTaxesTbl(){
         var logMessage = new MessageClass();
         var mapingResult = new RoadTaxesDto();
 

@@ -1,15 +1,10 @@
 using Application;
 using Application.Dtos;
-using Application.Models.AutoRegPaymentNotification;
-using Application.Models.JsonSafeHandlerServices;
 using Application.Models.RoadTaxesRequests;
 using AutoMapper;
 using Domain.Entities;
-using Infrastructure.Persistence.Context;
 using Infrastructure.Shared.Helpers;
-using Infrastructure.Shared.IServices;
 using Infrastructure.Shared.Service.GenericHttpClientHandlerService;
-using Infrastructure.Shared.Smtp;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Serilog;
@@ -26,7 +21,7 @@ namespace WebApi.Services
         /// marks the collection as forwarded, and sends a signed payment notification. The returned
         /// message describes only the last outcome written, not the whole batch.
         /// </summary>
-        public async Task<MessageClass> SyncAutoRegTransactionToRoadTaxes()
+        public async Task<MessageClass> PushAutoRegTransactionsToRoadTaxesTbl()
         {
             Log.Information($"Push AutoReg Transactions To RoadTaxes Tbl Into Collections Database Service started successfully. {DateTime.UtcNow}");
             MessageClass _apiResponse = new MessageClass();
