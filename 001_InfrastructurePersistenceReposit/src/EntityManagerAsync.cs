@@ -315,7 +315,7 @@ namespace Infrastructure.Persistence.Repositories
 				{
 					return new MessageClass
 					{
-						StatusId = 1,
+						StatusId = -1,
 						StatusMessage = $"Service return this error - {response}",
 					};
 				}
@@ -325,7 +325,7 @@ namespace Infrastructure.Persistence.Repositories
 					{
 						return new MessageClass
 						{
-							StatusId = 1,
+							StatusId = -1,
 							StatusMessage = response.Message,
 						};
 					}
@@ -333,8 +333,8 @@ namespace Infrastructure.Persistence.Repositories
 					{
 						return new MessageClass
 						{
-							StatusId = -1,
-							StatusMessage = $"Unable to insert record into payment normalization request table successfully"
+							StatusId = 1,
+							StatusMessage = $"Record inserted into payment normalization request table successfully"
 						};
 					}
 				}
