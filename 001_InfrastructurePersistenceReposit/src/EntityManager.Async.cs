@@ -20,12 +20,23 @@ namespace Infrastructure.Persistence.Repositories
     {
         #region Other Asynchronous Methods
         /// <summary>
-        /// Always returns a new empty list; the request is not read, so callers get no accounts
-        /// whatever they pass.
+        /// Returns the collection records whose Balance is not Amount less AmountUsed, narrowed to
+        /// the request's payment reference when it names one.
         /// </summary>
         public async Task<List<CollectionSearchResponseDto>> GetBadBalancesOnAccountCollectionAsync(VerifyPaymentQuery request)
         {
-            return new();
+            return await _context.CollectionReports
+                .Where(x => string.IsNullOrEmpty(request.PaymentRefNumber) || x.PaymentRefNumber == request.PaymentRefNumber)
+                .Where(x => x.Balance != x.Amount - x.AmountUsed)
+                .Select(x => new CollectionSearchResponseDto
+                {
+                    PaymentRefNumber = x.PaymentRefNumber,
+                    PayerName = x.PayerName,
+                    Amount = x.Amount,
+                    AmountUsed = x.AmountUsed,
+                    Balance = x.Balance
+                })
+                .ToListAsync();
         }
 
         public async Task<Response<List<PaymentDetails>>> UpdateCollectionReceitasPaymentDebtByFailrity(VerifyPaymentQuery request,
