@@ -100,9 +100,8 @@ namespace Infrastructure.Persistence.Repositories
                     response.ResponseObject.CollectionReports.AddRange(validRecords);
                     _logger.LogInformation("Restricted Good Records : {@restrictedRecords}", response);
                 }
-                // True when no record passed, since All over an empty list is true; so a batch
-                // whose records all failed restriction still reports success.
-                response.Status = validResponses.All(x => x.StatusCode == "00");
+                // True only when every record of the batch passed restriction.
+                response.Status = validationResponse.All(x => x.StatusCode == "00");
 
                 var logRestrictionDataList = new List<CollectionRestrictionValidationLogDto>();
                 // Matches request records to passed results by reference only; after the duplicate

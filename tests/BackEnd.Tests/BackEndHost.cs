@@ -1,12 +1,16 @@
 using Domain.Entities;
 using ExternalServices;
 using Hangfire;
+using Hangfire.AspNetCore;
 using Infrastructure.Persistence;
 using Infrastructure.Persistence.Contexts;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+
+// Each host sets Hangfire's static job storage to one of its own.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BackEnd.Tests;
 
@@ -16,21 +20,18 @@ namespace BackEnd.Tests;
 /// </summary>
 public sealed class BackEndHost : IAsyncDisposable
 {
-    static BackEndHost()
-    {
-        GlobalConfiguration.Configuration.UseInMemoryStorage();
-    }
-
     private readonly string _directory = Directory.CreateTempSubdirectory("backend-tests").FullName;
     private WebApplication _stub;
 
     public ServiceProvider Services { get; private set; }
     public IConfiguration Configuration { get; private set; }
     public StubState Stub => _stub.Services.GetRequiredService<StubState>();
+    public string StubUrl => _stub.Urls.First();
 
     public static async Task<BackEndHost> StartAsync(object invoices = null, Dictionary<string, string> settings = null)
     {
         var host = new BackEndHost();
+        GlobalConfiguration.Configuration.UseInMemoryStorage();
         var dataFile = Path.Combine(host._directory, "invoices.json");
         File.WriteAllText(dataFile, JsonConvert.SerializeObject(invoices ?? new { }));
         var webApiSettings = new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "webapi.appsettings.json")).Build();
@@ -103,6 +104,19 @@ public sealed class BackEndHost : IAsyncDisposable
             new CollectionBank { BankCode = "058", BankName = "Sample Bank" },
             new CollectionBankBranch { BranchCode = "058001", BranchName = "Head Office" },
             new RoadTaxesRevenue { RevenueCode = "RW01", IsActive = true });
+    }
+
+    /// <summary>Runs the jobs the code enqueued on a Hangfire server, as the WebApi does.</summary>
+    public async Task RunEnqueuedJobsAsync()
+    {
+        var options = new BackgroundJobServerOptions { Activator = new AspNetCoreJobActivator(Services.GetRequiredService<IServiceScopeFactory>()) };
+        using var server = new BackgroundJobServer(options, JobStorage.Current);
+        var monitoring = JobStorage.Current.GetMonitoringApi();
+        for (var i = 0; i < 100 && monitoring.EnqueuedCount("default") + monitoring.ProcessingCount() > 0; i++)
+        {
+            await Task.Delay(100);
+        }
+        Assert.Equal(0, monitoring.FailedCount() + monitoring.ScheduledCount());
     }
 
     public async ValueTask DisposeAsync()
