@@ -19,6 +19,9 @@ namespace Application.Interfaces
         Task<MiLibResponseStatusEntity<CollectionReportOutput>> ValidatePaymentNotificationRestriction(CollectionValidationRequest input, CancellationToken cancellationToken);
         MiLibResponseStatusEntity<CollectionReportOutput> CollectionCountError(CollectionReportInput colReport);
         Task<MiLibResponseStatusEntity<CollectionReportOutput>> ProcessCollectionNotification(CollectionReportInput input, CancellationToken cancellationToken);
+        Task TriggerOtherCollectionNotificationProcessing(CollectionReportInput input, MiLibResponseStatusEntity<CollectionReportOutput> response, CancellationToken cancellationToken);
+        Task CollectionRestrictionValidationReconciliationAsync(List<CollectionRestrictionValidationLogDto> requests, CancellationToken cancellationToken);
+        Task<Response<List<PaymentDetails>>> GetReceitasDebtsPaymentByGuidAsync(string guid);
     }
 
     public interface IPaymentRestrictionValidationService
