@@ -68,10 +68,16 @@ public sealed class BackEndHost : IAsyncDisposable
         return host;
     }
 
+    /// <summary>A registered service, resolved in a scope of its own.</summary>
+    public T Get<T>()
+    {
+        return Services.CreateScope().ServiceProvider.GetRequiredService<T>();
+    }
+
     /// <summary>A context of its own scope, so it reads what the code under test saved.</summary>
     public ApplicationDbContext NewContext()
     {
-        return Services.CreateScope().ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        return Get<ApplicationDbContext>();
     }
 
     /// <summary>Creates T as Hangfire's activator does, in a scope of its own.</summary>

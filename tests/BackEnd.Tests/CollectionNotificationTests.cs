@@ -3,7 +3,6 @@ using Application.Models.Collections;
 using Application.PaymentNotificationResponses;
 using Domain.Entities.Webhook;
 using Infrastructure.Shared.Helpers;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace BackEnd.Tests;
 
@@ -35,7 +34,7 @@ public class CollectionNotificationTests
     {
         var host = await BackEndHost.StartAsync(invoices);
         host.SeedReferenceData();
-        return (host, host.Services.CreateScope().ServiceProvider.GetRequiredService<IEntityManager>());
+        return (host, host.Get<IEntityManager>());
     }
 
     private static Dictionary<string, string> Codes(MiLibResponseStatusEntity<CollectionReportOutput> response) =>

@@ -2,7 +2,6 @@ using Application.Interfaces;
 using Application.Models;
 using Application.Queries;
 using Domain.Entities;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace BackEnd.Tests;
 
@@ -16,7 +15,7 @@ public class IntegrationTests
         host.Seed(new PaymentDetails { Guid = KnownGuid, PaymentRefNumber = "P-1", Amount = 10m },
             new PaymentDetails { Guid = KnownGuid, PaymentRefNumber = "P-2", Amount = 20m },
             new PaymentDetails { Guid = "other-guid", PaymentRefNumber = "P-3", Amount = 30m });
-        return (host, host.Services.CreateScope().ServiceProvider.GetRequiredService<IEntityManager>());
+        return (host, host.Get<IEntityManager>());
     }
 
     [Fact]
@@ -51,7 +50,7 @@ public class IntegrationTests
         host.Seed(new CollectionReport { PaymentRefNumber = "GOOD-1", Amount = 100m, AmountUsed = 40m, Balance = 60m },
             new CollectionReport { PaymentRefNumber = "BAD-1", Amount = 100m, AmountUsed = 40m, Balance = 75m },
             new CollectionReport { PaymentRefNumber = "BAD-2", Amount = 50m, AmountUsed = 0m, Balance = 0m });
-        var entityManager = host.Services.CreateScope().ServiceProvider.GetRequiredService<IEntityManager>();
+        var entityManager = host.Get<IEntityManager>();
 
         var all = await entityManager.GetBadBalancesOnAccountCollectionAsync(new VerifyPaymentQuery());
         var narrowed = await entityManager.GetBadBalancesOnAccountCollectionAsync(new VerifyPaymentQuery { PaymentRefNumber = "BAD-2" });

@@ -2,7 +2,6 @@ using Application.Dtos;
 using Application.Interfaces;
 using Application.Models.Collections;
 using Domain.Entities;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace BackEnd.Tests;
 
@@ -26,7 +25,7 @@ public class PaymentNotificationTests
     {
         var host = await BackEndHost.StartAsync();
         host.SeedReferenceData();
-        return (host, host.Services.CreateScope().ServiceProvider.GetRequiredService<IEntityManager>());
+        return (host, host.Get<IEntityManager>());
     }
 
     [Fact]
@@ -137,7 +136,7 @@ public class PaymentNotificationTests
     public async Task SendPaymentToNormalizationDatabase_fails_when_the_bridge_gives_no_reply()
     {
         await using var host = await BackEndHost.StartAsync(settings: new() { ["AppSettings:PaymentNormalizationBaseUrl"] = "http://127.0.0.1:9" });
-        var entityManager = host.Services.CreateScope().ServiceProvider.GetRequiredService<IEntityManager>();
+        var entityManager = host.Get<IEntityManager>();
 
         var result = await entityManager.SendPaymentToNormalizationDatabase(new CollectionReport { PaymentRefNumber = "PAYE-4", PayerUtin = "UTIN77", Amount = 100m });
 
