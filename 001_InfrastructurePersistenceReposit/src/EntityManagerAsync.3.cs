@@ -134,7 +134,7 @@ namespace Infrastructure.Persistence.Repositories
 
                         _logger.LogInformation("Restricted Failed Records : {@restrictedRecords}", distinctErrorDetails);
 
-                        validationFailedResponses.AddRange(restrictedDetails);
+                        validationFailedResponses.AddRange(restrictedDetails.Where(x => x.Status == false));
                     }
                 }
 
@@ -184,6 +184,7 @@ namespace Infrastructure.Persistence.Repositories
                 //6.
 
                 var collectionReportsTask = input.CollectionReports
+                    .Where(x => !validationFailedResponses.Select(p => p.PaymentRefNumber).Contains(x.PaymentRefNumber))
                     .Where(x => !dupAssessmentNo.Select(p => p.PaymentRefNumber).Contains(x.PaymentRefNumber))
                     .Where(x => !dupReceipts.Select(p => p.PaymentRefNumber).Contains(x.PaymentRefNumber))
                     .Select(x => collectionValidationExecutor.PushToEndToEndValidation(x, input.MerchantCode,

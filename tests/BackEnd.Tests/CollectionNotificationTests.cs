@@ -165,8 +165,9 @@ public class CollectionNotificationTests
         var response = await entityManager.ProcessCollectionNotification(Batch("BANK02", Record("X-1", "R-1"), Record("X-2", "R-2", assessmentNo: null)), CancellationToken.None);
 
         Assert.False(response.Status);
-        Assert.Contains(response.ResponseObject.CollectionReports, x => x.PaymentRefNumber == "X-2" && x.StatusCode == "106");
-        Assert.DoesNotContain(response.ResponseObject.CollectionReports, x => x.PaymentRefNumber == "X-1" && x.StatusCode != "00");
+        Assert.Equal(new Dictionary<string, string> { ["X-1"] = "00", ["X-2"] = "106" }, Codes(response));
+        using var context = host.NewContext();
+        Assert.Equal("X-1", Assert.Single(context.CollectionReports).PaymentRefNumber);
     }
 
     [Fact]
