@@ -129,7 +129,7 @@ namespace WebApi.Services
                         // _messageClass is overwritten on every record, so the value returned
                         // describes only the last record handled. Earlier outcomes survive only in
                         // the log.
-                        foreach (var paymentRecord in validInvoicePayments)
+                        foreach (var paymentRecord in ValidPaymentRecord)
                         {
                             var unSpecifyAgencyPaymentAssNormalizationRequest = new NormalizedPaymentRequest()
                             {
@@ -226,11 +226,10 @@ namespace WebApi.Services
             {
                 DateTime PdmsStartTime = Convert.ToDateTime(_appSettings.PDMSStartDate);
                 DateTime pdmsStartDate = Convert.ToDateTime(PdmsStartTime.ToString("yyyy MM dd", DateTimeFormatInfo.InvariantInfo));
-                // This job shares the selection rules of PushPaymentDetailsToRepository:
-                // classified revenue only, unmarked, from the start date, newest first, 100 per
-                // run.
+                // Classified revenue only, not yet pushed to the platform owner, from the start
+                // date, newest first, 100 per run.
                 var ActiveInvoices = await _context.CollectionReports
-                   .Where(x => x.IsRepositoryUpdate == false || x.IsRepositoryUpdate == null)
+                   .Where(x => x.IsPushedToPlatformOwner == false)
                    .Where(x => x.RevenueCode != _appSettings.UnclassifiedRevenueCode)
                    .Where(x => x.AssessmentNo != null)
                    .Where(x => x.PaymentDate >= pdmsStartDate)

@@ -138,7 +138,8 @@ public static class StubServer
 
         IResult RecordPayment(string service, NormalizedPayment body)
         {
-            var invoice = state.Find(body.InvoiceNo);
+            // A payment is recorded against an invoice or against one of its items' payment codes.
+            var invoice = state.Find(body.InvoiceNo) ?? state.Invoices.FirstOrDefault(x => x.Items.Any(i => (string)i["itemPaymentCode"] == body.InvoiceNo));
             if (invoice == null)
             {
                 return Refused("Invoice does not exist.");

@@ -1,6 +1,7 @@
 using Domain.Entities;
 using Infrastructure.Persistence.Services;
 using Microsoft.Data.Sqlite;
+using Newtonsoft.Json.Linq;
 using WebApi.Services;
 
 namespace BackEnd.Tests;
@@ -60,13 +61,15 @@ public class RepositoryJobTests
     public async Task A_split_with_an_unknown_agency_code_or_an_unknown_invoice_stores_nothing()
     {
         await using var host = await StartAsync();
-        host.Seed(Payment("U-2", "UNCLASSIFIED", "INV2001"), Payment("U-3", "UNCLASSIFIED", "INV9999"));
+        host.Seed(Payment("U-2", "UNCLASSIFIED", "INV2001"), Payment("U-3", "UNCLASSIFIED", "INV9999"), Payment("U-4", "UNCLASSIFIED", ""));
 
         await host.Create<ServiceScheduler>().PushUnSpecifyAgencyPaymentDetailsToRepository();
 
         using var context = host.NewContext();
-        Assert.Equal(new[] { "U-2", "U-3" }, context.CollectionReports.Select(x => x.PaymentRefNumber).OrderBy(x => x));
+        Assert.Equal(new[] { "U-2", "U-3", "U-4" }, context.CollectionReports.Select(x => x.PaymentRefNumber).OrderBy(x => x));
         Assert.All(context.CollectionReports, x => Assert.Null(x.IsRepositoryUpdate));
+        Assert.Equal(2, host.Stub.Received.Count(x => x.Path == "/repository/normalization"));
+        Assert.DoesNotContain(host.Stub.Received, x => x.Body.Contains("U-4"));
     }
 
     [Fact]
@@ -85,17 +88,22 @@ public class RepositoryJobTests
     }
 
     [Fact]
-    public async Task PushPaymentDetailsToPlatformOwner_sends_NRS_payments_and_skips_the_other_platforms()
+    public async Task PushPaymentDetailsToPlatformOwner_sends_NRS_payments_once_and_skips_the_other_platforms()
     {
         await using var host = await StartAsync();
+        var splitItem = Payment("N-6|1M", "RV01", "INV1001-1");
+        splitItem.IsRepositoryUpdate = true;
         host.Seed(Payment("N-1", "RV01", "INV1001"), Payment("N-2", "RV01", "INV1001", platformCode: "FRSC"),
-            Payment("N-3", "RV01", "INV1001", platformCode: "HopBAPI"), Payment("N-4", "RV01", "INV9999"));
+            Payment("N-3", "RV01", "INV1001", platformCode: "HopBAPI"), Payment("N-4", "RV01", "INV9999"), splitItem);
+        var scheduler = host.Create<ServiceScheduler>();
 
-        await host.Create<ServiceScheduler>().PushPaymentDetailsToPlatformOwner();
+        await scheduler.PushPaymentDetailsToPlatformOwner();
+        await scheduler.PushPaymentDetailsToPlatformOwner();
 
         using var context = host.NewContext();
-        Assert.Equal(new[] { "N-1" }, context.CollectionReports.Where(x => x.IsPushedToPlatformOwner).Select(x => x.PaymentRefNumber));
-        Assert.Equal(2, host.Stub.Received.Count(x => x.Path == "/payvalue/normalization"));
+        Assert.Equal(new[] { "N-1", "N-6|1M" }, context.CollectionReports.Where(x => x.IsPushedToPlatformOwner).Select(x => x.PaymentRefNumber).OrderBy(x => x));
+        Assert.Equal(new[] { "N-1", "N-4", "N-4", "N-6|1M" }, host.Stub.Received.Where(x => x.Path == "/payvalue/normalization")
+            .Select(x => (string)JObject.Parse(x.Body)["PaymentRefNumber"]).Order());
     }
 
     [Fact]
