@@ -5,3 +5,4 @@ INSERT OR IGNORE INTO CollectionRevenues (RevenueId, RevenueCode, RevenueName) V
 INSERT OR IGNORE INTO CollectionBanks (BankId, BankCode, BankName) VALUES (1, '058', 'Sample Bank');
 INSERT OR IGNORE INTO CollectionBankBranchs (BranchId, BranchCode, BranchName) VALUES (1, '058001', 'Head Office');
 INSERT OR IGNORE INTO RoadTaxesRevenues (Id, RevenueCode, IsActive) VALUES (1, 'RW01', 1);
+INSERT OR IGNORE INTO WebhookSubscriptions (Id, EventType, DestinationUrl, EndPointName, IsActive, CreatedAt) VALUES ('5B1E7C2A-9D4F-4E6B-8A3C-2F7D9E1B4C60', 'collection.notification', 'http://127.0.0.1:5080/webhook', 'collections', 1, '2026-01-01 00:00:00');
