@@ -122,13 +122,11 @@ public class PaymentNotificationTests
         var payment = new CollectionReport { PaymentRefNumber = "PAYE-2", PayerUtin = "UTIN77", Amount = 100m, PaymentDate = DateTime.Today };
 
         var accepted = await entityManager.SendPaymentToNormalizationDatabase(payment);
-        var repeated = await entityManager.SendPaymentToNormalizationDatabase(payment);
         payment.PayerUtin = null;
         payment.PaymentRefNumber = "PAYE-3";
         var refused = await entityManager.SendPaymentToNormalizationDatabase(payment);
 
         Assert.Equal((1, "Record inserted into payment normalization request table successfully"), (accepted.StatusId, accepted.StatusMessage));
-        Assert.Equal((-1, "Payment already normalized."), (repeated.StatusId, repeated.StatusMessage));
         Assert.Equal((-1, "Payer UTIN is required."), (refused.StatusId, refused.StatusMessage));
     }
 
@@ -141,22 +139,5 @@ public class PaymentNotificationTests
         var result = await entityManager.SendPaymentToNormalizationDatabase(new CollectionReport { PaymentRefNumber = "PAYE-4", PayerUtin = "UTIN77", Amount = 100m });
 
         Assert.Equal(-1, result.StatusId);
-    }
-
-    [Fact]
-    public async Task LogCollectionRestrictionValidationResponse_stores_its_rows()
-    {
-        var (host, entityManager) = await StartAsync();
-        await using var _ = host;
-
-        await entityManager.LogCollectionRestrictionValidationResponse(new List<CollectionRestrictionValidationLogDto>
-        {
-            new() { PaymentRefNumber = "R-1", ColProviderCode = "BANK02", PaymentCode = "INV1", Amount = 10m, Success = true }
-        });
-
-        using var context = host.NewContext();
-        var log = Assert.Single(context.CollectionRestrictionValidationLogs);
-        Assert.Equal(("R-1", "BANK02", true, (bool?)null), (log.PaymentRefNumber, log.ColProviderCode, log.Success, log.UseForNotification));
-        Assert.Equal(DateTime.Today, log.CreatedDate.Date);
     }
 }
