@@ -185,8 +185,6 @@ namespace Infrastructure.Persistence.Repositories
 
                 var collectionReportsTask = input.CollectionReports
                     .Where(x => !validationFailedResponses.Select(p => p.PaymentRefNumber).Contains(x.PaymentRefNumber))
-                    .Where(x => !dupAssessmentNo.Select(p => p.PaymentRefNumber).Contains(x.PaymentRefNumber))
-                    .Where(x => !dupReceipts.Select(p => p.PaymentRefNumber).Contains(x.PaymentRefNumber))
                     .Select(x => collectionValidationExecutor.PushToEndToEndValidation(x, input.MerchantCode,
                         input.ColProviderCode, isInvoiceNoValid));
 
