@@ -66,9 +66,8 @@ namespace Infrastructure.Persistence.Repositories
                     null,
                     input.ColProviderCode,
                     input).ConfigureAwait(false);
-                // The grouped result is not assigned, so validationResponse keeps every entry,
-                // including repeated references.
-                validationResponse.GroupBy(x => x.PaymentRefNumber)
+                // One entry is kept per payment reference.
+                validationResponse = validationResponse.GroupBy(x => x.PaymentRefNumber)
                 .Select(g => g.First()).ToList();
                 // Distinct here uses the element type's own equality, so entries with the same
                 // reference but different instances are all kept.

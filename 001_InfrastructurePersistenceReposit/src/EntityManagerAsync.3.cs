@@ -128,13 +128,14 @@ namespace Infrastructure.Persistence.Repositories
                     if (restrictedDetails.Any(x => x.Status == false))
                     {
                         List<ResponseStatusEntity<CollectionReport>> distinctErrorDetails = restrictedDetails
+                            .Where(x => x.Status == false)
                             .GroupBy(x => x.PaymentRefNumber)
                             .Select(g => g.First())
                             .ToList();
 
                         _logger.LogInformation("Restricted Failed Records : {@restrictedRecords}", distinctErrorDetails);
 
-                        validationFailedResponses.AddRange(restrictedDetails.Where(x => x.Status == false));
+                        validationFailedResponses.AddRange(distinctErrorDetails);
                     }
                 }
 

@@ -89,27 +89,9 @@ namespace Infrastructure.Persistence.Repositories
 
 				if (response > 0)
 				{
-					#region  only for testing purposes 
-					var paymentRequest = new CollectionReportInput
-					{
-						CollectionReportCount = 2,
-						CollectionReports = new List<CollectionReportsRequest>{
-
-					new CollectionReportsRequest
-					{
-					  PaymentRefNumber = "1234567890",
-					  PaymentDate = DateTime.Now,
-					  PaymentPeriod  = "2023-01"
-					},
-					new CollectionReportsRequest
-					{
-					  PaymentRefNumber = "1234567840",
-					  PaymentDate = DateTime.Now,
-					  PaymentPeriod  = "2023-01"
-					},
-					}
-					};
-					await _iWebhookDispatcher.ImmediateDispatchedAsync<CollectionReportInput>(eventType, paymentRequest, cancellationToken);
+					#region Dispatch the stored payment of this event
+					var paymentRequest = await _context.CollectionReports.AsNoTracking().FirstOrDefaultAsync(x => x.PaymentRefNumber == entityIdentifier, cancellationToken);
+					await _iWebhookDispatcher.ImmediateDispatchedAsync<CollectionReport>(eventType, paymentRequest, cancellationToken);
 
 					return new MessageClass
 					{
@@ -154,7 +136,7 @@ namespace Infrastructure.Persistence.Repositories
 					PaymentRefNumber = request.PaymentRefNumber.Trim(),
 					PayerName = request.PayerName,
 					NormalisedBy = request.NormalisedBy,
-					NormalisedDate = request.NormalisedDate.Value,
+					NormalisedDate = request.NormalisedDate ?? DateTime.UtcNow,
 					PayerUtin = request.PayerUtin,
 					PlatformCode = request.PlatformCode,
 					UserId = null,
@@ -372,9 +354,7 @@ namespace Infrastructure.Persistence.Repositories
 				var formedPaymentRef = string.Empty;
 				DateTime paymentDate = DateTime.Now;
 				string paymentDateStr = DateTime.Today.ToString("dd-MM-yyyy");
-				// "hh" is the 12-hour clock with no AM/PM marker. For example, 01:05:09 and
-				// 13:05:09 on the same day give the same text.
-				string dateTimeStr = DateTime.Now.ToString("ddMMyyyyhhmmss", DateTimeFormatInfo.InvariantInfo);
+				string dateTimeStr = DateTime.Now.ToString("ddMMyyyyHHmmss", DateTimeFormatInfo.InvariantInfo);
 
 
 				// The same random digits feed both the generated reference (all but the first
@@ -449,7 +429,7 @@ namespace Infrastructure.Persistence.Repositories
 						// characters or fewer gives an empty string.
 						var reverseRevenueCode = new string(platFormCode.Reverse().Skip(2).Reverse().ToArray());
 						// The generated reference is BankCode|reversed MerchantCode + trimmed
-						// platform code|dd-MM-yyyy payment date|random digits|ddMMyyyyhhmmss. For
+						// platform code|dd-MM-yyyy payment date|random digits|ddMMyyyyHHmmss. For
 						// example, bank "058", merchant "XYZ" and platform "ICMA" give
 						// "058|ZYXIC|<date>|<digits>|<timestamp>".
 						formedPaymentRef = $"{collectionDetails.BankCode}|{reverseMerchantString}{reverseRevenueCode}|{paymentDateStr}|{remainingDigits}|{dateTimeStr}";
@@ -582,8 +562,8 @@ namespace Infrastructure.Persistence.Repositories
 								NormalisedDate = transParameter.NormalisedDate,
 								PlatformCode = transParameter.PlatformCode
 							};
-							// The DTO's NormalisedDate is null unless the ICMA/WEB pair matched,
-							// and in that case this call returns -1 without inserting.
+							// The DTO's NormalisedDate is null unless the ICMA/WEB pair matched;
+							// the normalisation row then takes the current UTC time.
 							await this.ProcessNormalizedPayment(collectionReportNormalisationDto, cancellationToken);
 
 							// process payment request to the bridge service

@@ -74,6 +74,7 @@ public class CollectionNotificationTests
         using var context = host.NewContext();
         Assert.Equal(new[] { "W-1", "W-2" }, context.WebhookOutboxes.Select(x => x.EntityIdentifier).OrderBy(x => x));
         Assert.All(context.WebhookOutboxes, x => Assert.Equal((OutboxStatus.Delivered, 200, true), (x.Status, x.ResponseStatusCode, x.Success)));
+        Assert.All(context.WebhookOutboxes, x => Assert.Contains($"\"PaymentRefNumber\":\"{x.EntityIdentifier}\"", x.Payload));
         Assert.Equal(2, host.Stub.Received.Count(r => r.Path == "/webhook/collections"));
         Assert.All(context.CollectionRestrictionValidationLogs, x => Assert.Equal((true, (bool?)true), (x.Success, x.UseForNotification)));
         Assert.Equal(2, context.CollectionRestrictionValidationLogs.Count());
@@ -162,10 +163,11 @@ public class CollectionNotificationTests
         var (host, entityManager) = await StartAsync();
         await using var _ = host;
 
-        var response = await entityManager.ProcessCollectionNotification(Batch("BANK02", Record("X-1", "R-1"), Record("X-2", "R-2", assessmentNo: null)), CancellationToken.None);
+        var response = await entityManager.ProcessCollectionNotification(Batch("BANK02", Record("X-1", "R-1"), Record("X-2", "R-2", assessmentNo: null),
+            Record("X-3", "R-3", assessmentNo: null), Record("X-3", "R-4", assessmentNo: null)), CancellationToken.None);
 
         Assert.False(response.Status);
-        Assert.Equal(new Dictionary<string, string> { ["X-1"] = "00", ["X-2"] = "106" }, Codes(response));
+        Assert.Equal(new Dictionary<string, string> { ["X-1"] = "00", ["X-2"] = "106", ["X-3"] = "104,104,106" }, Codes(response));
         using var context = host.NewContext();
         Assert.Equal("X-1", Assert.Single(context.CollectionReports).PaymentRefNumber);
     }

@@ -33,13 +33,16 @@ public class PaymentNotificationTests
     {
         var (host, entityManager) = await StartAsync();
         await using var _ = host;
+        var payment = Payment();
+        payment.PayerUtin = "UTIN1";
 
-        var result = await entityManager.ProcessPaymentNotification(Payment());
+        var result = await entityManager.ProcessPaymentNotification(payment);
 
         Assert.Equal(1, result.StatusId);
         using var context = host.NewContext();
         var stored = Assert.Single(context.CollectionReports);
         Assert.StartsWith("058|ZYXIC|02-03-2026|", stored.PaymentRefNumber);
+        Assert.Equal(stored.PaymentRefNumber, Assert.Single(context.CollectionReportNormalisations).PaymentRefNumber);
         Assert.Matches("^RCP[0-9]{12}$", stored.ReceiptNo);
         Assert.Equal(1500m, stored.Amount);
         Assert.Equal("Development Levy", stored.RevenueName);
