@@ -52,8 +52,7 @@ public partial class ServiceScheduler
         // Status skips the save and returns the message unchanged.
         if (serviceResponse is not null && !serviceResponse.customerVerification.Status)
         {
-            // These two checks set StatusId to -1 and log, but they do not return, so the record
-            // is still built and saved with the same response.
+            // These two checks set StatusId to -1, log and return, so nothing is saved.
             if (serviceResponse.customerVerification.Amount <= 0)
             {
                 message.StatusId = -1;
@@ -61,10 +60,10 @@ public partial class ServiceScheduler
 
                 Log.Error(JsonConvert.SerializeObject(message) ?? "");
                 Log.Error(JsonConvert.SerializeObject(serviceResponse) ?? "");
+                return message;
             }
 
-            // Compares the declared detail count with the actual list length; a mismatch is logged
-            // but the loop below still adds every detail that is present.
+            // Compares the declared detail count with the actual list length.
             if (serviceResponse.customerVerification.TransactionDetailsCount != serviceResponse.customerVerification.TransactionDetails.Count)
             {
                 message.StatusId = -1;
@@ -72,6 +71,7 @@ public partial class ServiceScheduler
 
                 Log.Error(JsonConvert.SerializeObject(message.StatusMessage) ?? "");
                 Log.Error(JsonConvert.SerializeObject(serviceResponse) ?? "");
+                return message;
             }
 
             var vehicleType = serviceResponse.customerVerification.VehicleType;
@@ -91,7 +91,7 @@ public partial class ServiceScheduler
 
             result = new RoadTaxesDto
             {
-                Name = string.IsNullOrEmpty(serviceResponse.customerVerification.PayerName) ? null : item.PayerName,
+                Name = string.IsNullOrEmpty(item.PayerName) ? serviceResponse.customerVerification.PayerName : item.PayerName,
                 Phone = serviceResponse.customerVerification.PayerPhoneNo,
                 PayerAddress = item.PayerAddress,
                 PaymentRefNumber = item.PaymentRefNumber,

@@ -29,7 +29,7 @@ public partial class ServiceScheduler
 
         // One HttpClient is shared by every item in the batch. Its default headers are reset
         // inside the loop, so one item's values never pile up onto the next.
-        HttpClient client = new();
+        using HttpClient client = new();
 
         try{
 
@@ -120,12 +120,12 @@ public partial class ServiceScheduler
                                         if(!response.IsSuccessStatusCode)
                                         {
                                             // .Result blocks the thread until the body is read. A
-                                            // body that is not valid JSON makes DeserializeObject
-                                            // throw, and that aborts the batch.
+                                            // body that is not valid JSON is read as no body.
                                             var result2 =  response.Content.ReadAsStringAsync().Result;
 
 
-                                            var verifyOneUp = JsonConvert.DeserializeObject<CustomerVerification>(result2);
+                                            CustomerVerification verifyOneUp = null;
+                                            try { verifyOneUp = JsonConvert.DeserializeObject<CustomerVerification>(result2); } catch (JsonException) { }
 
                                             if(verifyOneUp != null)
                                             {
@@ -375,13 +375,12 @@ public partial class ServiceScheduler
                                                             var tTransD = custRes.customerVerification.TransDate;
                                                             var procPoint = custRes.customerVerification.ProcessingPoint;
 
-                                                            // Name is taken from the local payer name, but only
-                                                            // when the service also returns a payer name. If the
-                                                            // service name is empty, the stored Name is null.
+                                                            // Name is taken from the local payer name, or from the
+                                                            // service's payer name when the local one is empty.
                                                             // Address comes from the local record and phone from
                                                             // the service.
                                                             mapingResult = new RoadTaxesDto(){
-                                                                                                Name = string.IsNullOrEmpty(custRes.customerVerification.PayerName) ? null : item.PayerName,
+                                                                                                Name = string.IsNullOrEmpty(item.PayerName) ? custRes.customerVerification.PayerName : item.PayerName,
                                                                                                 Phone=custRes.customerVerification.PayerPhoneNo,
                                                                                                 PayerAddress = item.PayerAddress,
                                                                                                 PaymentRefNumber = item.PaymentRefNumber,

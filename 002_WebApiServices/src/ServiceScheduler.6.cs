@@ -29,7 +29,7 @@ namespace WebApi.Services
             var jsonpayload = string.Empty;
             // One client is reused for every validation call in the loop, so its default headers
             // are reset on each pass.
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             try
             {
                 // The setting is read as a boolean. When it is off the job does nothing and still
@@ -75,9 +75,9 @@ namespace WebApi.Services
                 if (list.Any())
                 {
                     // The query already excludes null assessment numbers. This also drops empty
-                    // ones, so a batch made only of blanks takes the "no valid assessment" branch
-                    // below.
-                    List<CollectionRoadTaxesReportsDto> filteredlist = list.Where(x => !string.IsNullOrEmpty(x.AssessmentNo) || !string.IsNullOrWhiteSpace(x.AssessmentNo)).Select(a => new CollectionRoadTaxesReportsDto()
+                    // and whitespace-only ones, so a batch made only of blanks takes the "no valid
+                    // assessment" branch below.
+                    List<CollectionRoadTaxesReportsDto> filteredlist = list.Where(x => !string.IsNullOrEmpty(x.AssessmentNo) && !string.IsNullOrWhiteSpace(x.AssessmentNo)).Select(a => new CollectionRoadTaxesReportsDto()
                     {
                         PaymentRefNumber = a.PaymentRefNumber,
                         AssessmentNo = a.AssessmentNo,
@@ -117,7 +117,8 @@ namespace WebApi.Services
                             if (!endprocessResult.IsSuccessStatusCode)
                             {
                                 var responseMessage = endprocessResult.Content.ReadAsStringAsync().Result;
-                                var customerVerification = JsonConvert.DeserializeObject<CustomerVerification>(responseMessage);
+                                CustomerVerification customerVerification = null;
+                                try { customerVerification = JsonConvert.DeserializeObject<CustomerVerification>(responseMessage); } catch (JsonException) { }
                                 if (customerVerification != null)
                                 {
 
@@ -302,13 +303,13 @@ namespace WebApi.Services
                                 string transdate = result.customerVerification.TransDate;
                                 string procpt = result.customerVerification.ProcessingPoint;
 
-                                // Name takes the locally recorded payer name, and is null only
-                                // when the service returns no payer name. The amount comes from
+                                // Name takes the locally recorded payer name, or the service's
+                                // when the local one is empty. The amount comes from
                                 // AutoReg, while the address and references come from the
                                 // collection row.
                                 roadTaxesDto = new RoadTaxesDto
                                 {
-                                    Name = string.IsNullOrEmpty(result.customerVerification.PayerName) ? null : item.PayerName,
+                                    Name = string.IsNullOrEmpty(item.PayerName) ? result.customerVerification.PayerName : item.PayerName,
                                     Phone = result.customerVerification.PayerPhoneNo,
                                     PayerAddress = item.PayerAddress,
                                     PaymentRefNumber = item.PaymentRefNumber,

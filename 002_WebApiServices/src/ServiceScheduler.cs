@@ -119,10 +119,9 @@ namespace WebApi.Services
 
                 if (validInvoicePayments.Any())
                 {
-                    // The two checks together only exclude null or empty AssessmentNo, so a
-                    // whitespace-only value still passes.
+                    // The two checks together exclude null, empty and whitespace-only AssessmentNo.
                     var ValidPaymentRecord = validInvoicePayments
-                        .Where(x => !string.IsNullOrEmpty(x.AssessmentNo) || !string.IsNullOrWhiteSpace(x.AssessmentNo)).OrderByDescending(x => x.PaymentDate);
+                        .Where(x => !string.IsNullOrEmpty(x.AssessmentNo) && !string.IsNullOrWhiteSpace(x.AssessmentNo)).OrderByDescending(x => x.PaymentDate);
 
                     if (ValidPaymentRecord.Any())
                     {
@@ -344,6 +343,7 @@ namespace WebApi.Services
                          .Where(x => x.RevenueCode != _appSettings.UnclassifiedRevenueCode)
                          .Where(x => x.AssessmentNo != null)
                          .Where(x => x.PaymentDate >= pdmsStartDate)
+                         .Where(x => x.Amount != 0 && !_context.RoadTaxesRevenues.Any(r => r.RevenueCode == x.RevenueCode))
                          .OrderByDescending(x => x.PaymentDate)
                          .Distinct()
                          .Take(100)
@@ -354,7 +354,7 @@ namespace WebApi.Services
                 if (validInvoicePayments.Count != 0)
                 {
                     var PaymentRecordWithAssessmentNo = validInvoicePayments
-                        .Where(x => !string.IsNullOrEmpty(x.AssessmentNo) || !string.IsNullOrWhiteSpace(x.AssessmentNo)).OrderByDescending(x => x.PaymentDate);
+                        .Where(x => !string.IsNullOrEmpty(x.AssessmentNo) && !string.IsNullOrWhiteSpace(x.AssessmentNo)).OrderByDescending(x => x.PaymentDate);
                     if (PaymentRecordWithAssessmentNo.Any())
                     {
                         #region ===================== Processing Invoice/Assessment Code Payments =========================
@@ -380,9 +380,8 @@ namespace WebApi.Services
 
                         foreach (var paymentRecord in FilteredPamentRecordWithAssessmentNo)
                         {
-                            // Zero-amount payments are neither forwarded nor marked, so they are
-                            // selected again on each run and still take up places in the batch of
-                            // 100.
+                            // Zero-amount payments are neither forwarded nor marked; the query
+                            // leaves them, and road-tax payments, out of the batch of 100.
                             if (paymentRecord.Amount != 0)
                             {
                                 var multipleInvoicePaymentRequest = new NormalizedPaymentRequest()

@@ -162,11 +162,11 @@ namespace WebApi.Services
                 bc.StatusMessage = "Unable to inserted record into collections table successfully For Item Payment Code "
                     + collectionReport.AssessmentNo + " for Payment Ref. No - "
                     + collectionReport.PaymentRefNumber;
-
+                return bc;
             }
 
-            // This is also reached when no unsplit unclassified record exists. In that case the
-            // records added above are left unsaved.
+            // Reached when no unsplit unclassified record exists. In that case the records added
+            // above are left unsaved.
             bc.StatusId = -1;
             bc.StatusMessage = "Payment Ref. No Not Found " + collectionReport.PaymentRefNumber + " Unable to inserted record into collections table successfully For Item Payment Code "
                 + collectionReport.AssessmentNo;
@@ -245,13 +245,13 @@ namespace WebApi.Services
                     var transDate = serviceResponse.customerVerification.TransDate;
                     var processingPoint = serviceResponse.customerVerification.ProcessingPoint;
 
-                    // Name is filled from item.PayerName, and only when the service returned a
-                    // non-empty PayerName. The phone number comes from the service, while the
+                    // Name is filled from item.PayerName, or from the service's PayerName when
+                    // item.PayerName is empty. The phone number comes from the service, while the
                     // address comes from the collection item. Amount is taken from the service
                     // response, not from the collection item.
                     result = new RoadTaxesDto
                     {
-                        Name = string.IsNullOrEmpty(serviceResponse.customerVerification.PayerName) ? null : item.PayerName,
+                        Name = string.IsNullOrEmpty(item.PayerName) ? serviceResponse.customerVerification.PayerName : item.PayerName,
                         Phone = serviceResponse.customerVerification.PayerPhoneNo,
                         PayerAddress = item.PayerAddress,
                         PaymentRefNumber = item.PaymentRefNumber,
@@ -312,11 +312,9 @@ namespace WebApi.Services
                             };
 
                             var insertRoadTransactionDetails = _mapper.Map<RoadTaxesTransactionDetails>(listItem);
-                            // The detail rows are written only by the SaveChangeAsync inside the
-                            // next block. That block runs only when a collection record with this
-                            // PaymentRefNumber exists.
                             _context.RoadTaxesTransactionDetail.AddRange(insertRoadTransactionDetails);
                         }
+                        await _context.SaveChangeAsync();
 
                         // The match is on the exact PaymentRefNumber. Split records carry a "|nM"
                         // suffix, so they only match when item.PaymentRefNumber is itself the

@@ -27,7 +27,7 @@ public class RepositoryJobTests
         return host;
     }
 
-    private static CollectionReport Payment(string reference, string revenueCode, string assessmentNo, decimal amount = 25000m, string platformCode = "NRS") => new()
+    private static CollectionReport Payment(string reference, string revenueCode, string assessmentNo, decimal amount = 25000m, string platformCode = "NRS", int day = 2) => new()
     {
         PaymentRefNumber = reference,
         RevenueCode = revenueCode,
@@ -37,7 +37,7 @@ public class RepositoryJobTests
         BankCode = "058",
         BranchCode = "058001",
         ReceiptNo = "RCP-" + reference,
-        PaymentDate = new DateTime(2026, 3, 2),
+        PaymentDate = new DateTime(2026, 3, day),
         CreatedDate = new DateTime(2026, 3, 2)
     };
 
@@ -76,6 +76,7 @@ public class RepositoryJobTests
     public async Task PushPaymentDetailsToRepository_sends_classified_payments_and_marks_them()
     {
         await using var host = await StartAsync();
+        host.Seed(Enumerable.Range(0, 100).Select(i => (object)Payment($"RT-{i}", "RW01", "INV1001", day: 3)).ToArray());
         host.Seed(Payment("C-1", "RV01", "INV1001"), Payment("C-2", "RV01", "INV1001", amount: 0m), Payment("C-3", "RW01", "INV1001"),
             Payment("C-4", "RV01", "INV9999"), Payment("C-5", "UNCLASSIFIED", "INV1001"));
 
