@@ -146,11 +146,11 @@ namespace Infrastructure.Persistence.Repositories
                     ErrorCode errorDetails = CollectionErrorCodes.GetErrorCode(ErrorCodeEnum.Duplicate);
                     _logger.LogInformation("Duplicate Receipt No: {@dupReceipts}", dupReceipts);
 
-                    List<CollectionReportsDto> distinrecords = _mapper.Map<List<CollectionReportsDto>>(input.CollectionReports);
+                    List<CollectionReportsDto> batchRecords = _mapper.Map<List<CollectionReportsDto>>(input.CollectionReports);
 
                     // The full record list is mapped and logged, not only the duplicates. REC
                     // marks a receipt duplicate and REF marks a reference duplicate.
-                    CollectionCountError(distinrecords, "REC", input.MerchantCode);
+                    CollectionDuplicateError(batchRecords, "REC", input.MerchantCode);
 
                     validationFailedResponses.AddRange(dupReceipts.Select(x => new ResponseStatusEntity<CollectionReport>
                     {
@@ -161,19 +161,19 @@ namespace Infrastructure.Persistence.Repositories
                     }));
                 }
 
-                var dupAssessmentNo = input.CollectionReports.Duplicates(x => x.PaymentRefNumber).ToList();
+                var dupPaymentRefs = input.CollectionReports.Duplicates(x => x.PaymentRefNumber).ToList();
 
                 //5b. Duplicate PaymentreferenceNo detection
-                if (dupAssessmentNo.Count != 0)
+                if (dupPaymentRefs.Count != 0)
                 {
                     ErrorCode errorDetails = CollectionErrorCodes.GetErrorCode(ErrorCodeEnum.Duplicate);
-                    _logger.LogInformation("Duplicate Payment Reference : {@dupPaymentReference}", dupAssessmentNo);
+                    _logger.LogInformation("Duplicate Payment Reference : {@dupPaymentReference}", dupPaymentRefs);
 
-                    List<CollectionReportsDto> distinctpaymentRef = _mapper.Map<List<CollectionReportsDto>>(input.CollectionReports);
+                    List<CollectionReportsDto> batchRecords = _mapper.Map<List<CollectionReportsDto>>(input.CollectionReports);
 
-                    CollectionCountError(distinctpaymentRef, "REF", input.MerchantCode);
+                    CollectionDuplicateError(batchRecords, "REF", input.MerchantCode);
 
-                    validationFailedResponses.AddRange(dupAssessmentNo.Select(x => new ResponseStatusEntity<CollectionReport>
+                    validationFailedResponses.AddRange(dupPaymentRefs.Select(x => new ResponseStatusEntity<CollectionReport>
                     {
                         StatusCode = errorDetails.StatusCode,
                         StatusMessage = $"Duplicate Payment Reference Detected:: {x.PaymentRefNumber}",
@@ -294,9 +294,9 @@ namespace Infrastructure.Persistence.Repositories
             {
                 var errorlog = ProcessTransactionError(input);
                 // The Duplicate error code is used for a null input as well.
-                ErrorCode defaultOption = CollectionErrorCodes.GetErrorCode(ErrorCodeEnum.Duplicate);
+                ErrorCode errorDetails = CollectionErrorCodes.GetErrorCode(ErrorCodeEnum.Duplicate);
 
-                response.StatusCode = defaultOption.StatusCode;
+                response.StatusCode = errorDetails.StatusCode;
                 response.StatusMessage = errorlog.StatusMessage;
             }
             return response;

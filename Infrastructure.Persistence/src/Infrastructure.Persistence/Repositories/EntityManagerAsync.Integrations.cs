@@ -44,15 +44,14 @@ namespace Infrastructure.Persistence.Repositories
         {
             try
             {
-                string apiBravo = await _integrationsManager.ExecuteAsync(request);
+                string integrationReply = await _integrationsManager.ExecuteAsync(request);
                 // Success is a substring test on the integration's reply, so any reply containing
                 // "200" anywhere counts as success.
-                if (apiBravo.Contains("200"))
+                if (integrationReply.Contains("200"))
                 {
                     // Debt details are looked up by the request guid only after the integration
                     // reports success.
-                    var responseResult = await GetReceitasDebtsPaymentByGuidAsync(request.guid);
-                    return responseResult;
+                    return await GetReceitasDebtsPaymentByGuidAsync(request.guid);
                 }
                 else
                 {

@@ -290,8 +290,7 @@ namespace Infrastructure.Persistence.Repositories
 				};
 
 
-				Response<string> response = new Response<string>();
-				response = await _genericHttpClientHandlerService.PostAsync<PaymentNormalizationRequest, Response<string>>(_appSettings.PaymentNormalizationBaseUrl + AppConstants.PostPaymentInPaymentNormalizationMethod, transRequest);
+				Response<string> response = await _genericHttpClientHandlerService.PostAsync<PaymentNormalizationRequest, Response<string>>(_appSettings.PaymentNormalizationBaseUrl + AppConstants.PostPaymentInPaymentNormalizationMethod, transRequest);
 
 				if (response == null)
 				{
@@ -427,12 +426,12 @@ namespace Infrastructure.Persistence.Repositories
 						// This drops the last two characters of the platform code. For example,
 						// "ICMA" becomes "IC" and "ABCDEF" becomes "ABCD". A code of two
 						// characters or fewer gives an empty string.
-						var reverseRevenueCode = new string(platFormCode.Reverse().Skip(2).Reverse().ToArray());
+						var trimmedPlatformCode = new string(platFormCode.Reverse().Skip(2).Reverse().ToArray());
 						// The generated reference is BankCode|reversed MerchantCode + trimmed
 						// platform code|dd-MM-yyyy payment date|random digits|ddMMyyyyHHmmss. For
 						// example, bank "058", merchant "XYZ" and platform "ICMA" give
 						// "058|ZYXIC|<date>|<digits>|<timestamp>".
-						formedPaymentRef = $"{collectionDetails.BankCode}|{reverseMerchantString}{reverseRevenueCode}|{paymentDateStr}|{remainingDigits}|{dateTimeStr}";
+						formedPaymentRef = $"{collectionDetails.BankCode}|{reverseMerchantString}{trimmedPlatformCode}|{paymentDateStr}|{remainingDigits}|{dateTimeStr}";
 					} 
 					else
 					{
@@ -457,11 +456,9 @@ namespace Infrastructure.Persistence.Repositories
 					payerId = string.IsNullOrEmpty(collectionDetails.PayerUtin) ? null : collectionDetails.PayerUtin;
 					// A supplied receipt number is kept as is. Otherwise it is the configured
 					// prefix followed by all the random digits.
-					string newReceiptNumber = string.IsNullOrEmpty(collectionDetails.ReceiptNo)
+					newReceiptNo = string.IsNullOrEmpty(collectionDetails.ReceiptNo)
 						? $"{_appSettings.ReceiptPrefixValue}{string.Join(string.Empty, randomNumber)}"
 						: collectionDetails.ReceiptNo;
-
-					newReceiptNo = newReceiptNumber;
 					transParameter = new CollectionReport
 					{
 						MerchantCode = _appSettings.MerchantCode,
@@ -657,7 +654,7 @@ namespace Infrastructure.Persistence.Repositories
 		{
 			var transParameter = _mapper.Map<List<CollectionRestrictionValidationLog>>(request);
 			await _context.CollectionRestrictionValidationLogs.AddRangeAsync(transParameter);
-			var transParams = await _context.SaveChangeAsync();
+			await _context.SaveChangeAsync();
 		}
 
 		#endregion

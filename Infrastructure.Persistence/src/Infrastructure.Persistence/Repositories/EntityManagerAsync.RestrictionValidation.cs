@@ -178,10 +178,10 @@ namespace Infrastructure.Persistence.Repositories
         }
 
         /// <summary>
-        /// Same shape as the public overload, but records duplicate-receipt errors for the given
+        /// Same shape as CollectionCountError, but records duplicate-receipt errors for the given
         /// indicator and merchant instead of count errors.
         /// </summary>
-        private MiLibResponseStatusEntity<CollectionReportOutput> CollectionCountError(List<CollectionReportsDto> colReport, string indicator, string merchant)
+        private MiLibResponseStatusEntity<CollectionReportOutput> CollectionDuplicateError(List<CollectionReportsDto> colReport, string indicator, string merchant)
         {
             var response = new MiLibResponseStatusEntity<CollectionReportOutput>();
             if (colReport != null)
