@@ -32,9 +32,9 @@ public partial class ServiceScheduler
         RoadTaxesDto result = new();
         string roadTaxesRecord = string.Empty;
 
-        // The reference is reduced to letters and then stripped of whitespace, so only that
-        // cleaned form goes into the invoice URL path.
-        var input = RemoveAllNonLetterCharacters(transactionRefNo);
+        // The reference is reduced to letters, digits and whitespace and then stripped of
+        // whitespace, so only that cleaned form goes into the invoice URL path.
+        var input = KeepLettersDigitsAndWhitespace(transactionRefNo);
         input = string.Concat(input.Split(Array.Empty<string>(), StringSplitOptions.RemoveEmptyEntries));
 
         var serviceResponse = await _genericHttpClientHandlerService.GetAsync<ValidatedAutoRegServiceResponse>(
@@ -96,7 +96,7 @@ public partial class ServiceScheduler
                 PayerAddress = item.PayerAddress,
                 PaymentRefNumber = item.PaymentRefNumber,
                 TransactionRefNo = serviceResponse.customerVerification.TransactionRefNo,
-                Amount = Convert.ToDecimal(serviceResponse.customerVerification.Amount),
+                Amount = serviceResponse.customerVerification.Amount,
                 RevenueCode = item.RevenueCode,
                 RevenueName = item.RevenueName,
                 AgencyCode = item.AgencyCode,
@@ -123,9 +123,9 @@ public partial class ServiceScheduler
 
             // The lookup is on item.AssessmentNo, while the new record stores the response's
             // TransactionRefNo; the existence check only matches when those two values agree.
-            var isFound = await _context.RoadTaxesRecords.Where(r => r.TransactionRefNo == item.AssessmentNo).Distinct().ToListAsync().ConfigureAwait(false);
+            var storedRecords = await _context.RoadTaxesRecords.Where(r => r.TransactionRefNo == item.AssessmentNo).Distinct().ToListAsync().ConfigureAwait(false);
 
-            var found = isFound.Any(r => r.TransactionRefNo == item.AssessmentNo);
+            var found = storedRecords.Any(r => r.TransactionRefNo == item.AssessmentNo);
 
             if (!found)
             {
@@ -135,14 +135,14 @@ public partial class ServiceScheduler
                 var requestValue = _mapper.Map<RoadTaxesRecord>(result);
                 _context.RoadTaxesRecords.Add(requestValue);
 
-                foreach (var i in serviceResponse.customerVerification.TransactionDetails)
+                foreach (var detail in serviceResponse.customerVerification.TransactionDetails)
                 {
                     var requestTransactionDetails = new RoadTaxesTransactionDetailsDto()
                     {
                         TransactionRefNo = serviceResponse.customerVerification.TransactionRefNo,
-                        ProductCode = i.ProductCode,
-                        ProductName = i.ProductName,
-                        Amount = i.ProductAmount,
+                        ProductCode = detail.ProductCode,
+                        ProductName = detail.ProductName,
+                        Amount = detail.ProductAmount,
                         CreationTime = DateTime.Now
                     };
 

@@ -51,7 +51,7 @@ namespace WebApi.Services
                 // rows sharing a reference but differing in any projected field produce two posts.
                 // At most 100 distinct rows, newest IssueDate first, go out per run; the rest stay
                 // unsent and are picked up by a later run of the same day.
-                var getGroupedRecords = await _context.RoadTaxesRecords
+                var records = await _context.RoadTaxesRecords
                 .Where(a => a.IsSentToVIS == false &&
                             a.RevenueCode == _appSettings.RoadWorthenessRevenueCode &&
                             a.DateCreated >= today && a.DateCreated < tomorrow)
@@ -80,7 +80,7 @@ namespace WebApi.Services
                 .Take(100)
                 .ToListAsync().ConfigureAwait(false);
 
-                if (!getGroupedRecords.Any())
+                if (!records.Any())
                 {
                     _logger.LogInformation(
                         "No AutoReg Road Worthiness records found for VIS upload. Source: {Source}, Date: {Date}",
@@ -93,11 +93,11 @@ namespace WebApi.Services
                 _logger.LogInformation(
                     "AutoReg Road Worthiness records retrieved for VIS upload. Source: {Source}, RecordCount: {RecordCount}",
                     "PushAutoRegRoadWorthinessToVIS",
-                    getGroupedRecords.Count);
+                    records.Count);
 
                 // The bearer value is trimmed before hashing, so stray whitespace in configuration
                 // does not change the digest that is sent.
-                string vissha = HashValuesExtention.CreateSHA512(_appSettings.VISBearer.Trim());
+                string authHeader = HashValuesExtention.CreateSHA512(_appSettings.VISBearer.Trim());
                 string visUrl = _appSettings.VISServiceUrl + AppConstants.VISServiceMethod;
 
                 _logger.LogInformation(
@@ -105,9 +105,9 @@ namespace WebApi.Services
                     "PushAutoRegRoadWorthinessToVIS",
                     visUrl);
 
-                foreach (var item in getGroupedRecords)
+                foreach (var item in records)
                 {
-                    AutoRegVehicleDetails paramsX = new()
+                    AutoRegVehicleDetails vehicleDetails = new()
                     {
                         VehicleMake = item.VehicleMake,
                         VehicleModel = item.VehicleModel,
@@ -134,10 +134,10 @@ namespace WebApi.Services
                     _logger.LogInformation(
                         "Sending AutoReg Road Worthiness record to VIS. TransactionRefNo: {TransactionRefNo}, RegistrationNumber: {RegistrationNumber}, PaymentReference: {PaymentReference}",
                         item.TransactionRefNo,
-                        paramsX.Registration_Number,
-                        paramsX.PaymentReference);
+                        vehicleDetails.Registration_Number,
+                        vehicleDetails.PaymentReference);
 
-                    var response = await _genericHttpClientHandlerService.PostAsync<AutoRegVehicleDetails, VISResponse>(visUrl, paramsX, vissha);
+                    var response = await _genericHttpClientHandlerService.PostAsync<AutoRegVehicleDetails, VISResponse>(visUrl, vehicleDetails, authHeader);
 
                     // A null response leaves the rows unsent so a later run retries them; the loop
                     // moves on to the next record.
@@ -146,7 +146,7 @@ namespace WebApi.Services
                         _logger.LogError(
                             "VIS service returned a null response. TransactionRefNo: {TransactionRefNo}, RegistrationNumber: {RegistrationNumber}",
                             item.TransactionRefNo,
-                            paramsX.Registration_Number);
+                            vehicleDetails.Registration_Number);
 
                         continue;
                     }
@@ -154,7 +154,7 @@ namespace WebApi.Services
                     _logger.LogInformation(
                         "VIS response received. TransactionRefNo: {TransactionRefNo}, RegistrationNumber: {RegistrationNumber}, Status: {Status}, Message: {Message}",
                         item.TransactionRefNo,
-                        paramsX.Registration_Number,
+                        vehicleDetails.Registration_Number,
                         response.status,
                         response.message);
 
@@ -185,7 +185,7 @@ namespace WebApi.Services
                         _logger.LogInformation(
                             "AutoReg Road Worthiness transaction successfully pushed to VIS. Database updated. TransactionRefNo: {TransactionRefNo}, RegistrationNumber: {RegistrationNumber}, VISMessage: {VISMessage}",
                             item.TransactionRefNo,
-                            paramsX.Registration_Number,
+                            vehicleDetails.Registration_Number,
                             response.message);
                     }
                     else if (string.Equals(response.message, "Transaction already Posted", StringComparison.OrdinalIgnoreCase))
@@ -204,7 +204,7 @@ namespace WebApi.Services
                         _logger.LogWarning(
                             "VIS reported that the AutoReg Road Worthiness transaction was already posted. Transaction marked as sent. TransactionRefNo: {TransactionRefNo}, RegistrationNumber: {RegistrationNumber}, VISMessage: {VISMessage}",
                             item.TransactionRefNo,
-                            paramsX.Registration_Number,
+                            vehicleDetails.Registration_Number,
                             response.message);
                     }
                     else
@@ -212,7 +212,7 @@ namespace WebApi.Services
                         _logger.LogError(
                             "VIS rejected AutoReg Road Worthiness transaction. TransactionRefNo: {TransactionRefNo}, RegistrationNumber: {RegistrationNumber}, VISMessage: {VISMessage}",
                             item.TransactionRefNo,
-                            paramsX.Registration_Number,
+                            vehicleDetails.Registration_Number,
                             response.message);
                     }
                 }
@@ -220,18 +220,18 @@ namespace WebApi.Services
                 _logger.LogInformation(
                     "VIS AutoReg Road Worthiness scheduler completed successfully. Source: {Source}, RecordCount: {RecordCount}, DurationMs: {DurationMs}",
                     "PushAutoRegRoadWorthinessToVIS",
-                    getGroupedRecords.Count,
+                    records.Count,
                     (DateTime.Now - startTime).TotalMilliseconds);
             }
             catch (Exception ex)
             {
-                var okut = ex.Output();
+                var error = ex.Output();
 
                 _logger.LogError(
                     ex,
                     "Error occurred while pushing AutoReg Road Worthiness records to VIS. Source: {Source}, Error: {ErrorMessage}",
                     "PushAutoRegRoadWorthinessToVIS",
-                    okut);
+                    error);
             }
         }
     }

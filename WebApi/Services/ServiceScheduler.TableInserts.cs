@@ -21,7 +21,7 @@ namespace WebApi.Services
         /// </summary>
         private async Task<MessageClass> InsertMultipleIntoCollectionsTable(CollectionReport collectionReport, NormalizedPaymentResponse normalizedPaymentResponse)
         {
-            MessageClass bc = new MessageClass();
+            MessageClass message = new MessageClass();
 
             // This is a 1-based item counter used to suffix the references, so the first item gets
             // "|1M", the second "|2M" and so on.
@@ -34,27 +34,27 @@ namespace WebApi.Services
                 var getItemAgency = _context.CollectionAgencys.Where(x => x.AgencyCode == item.AgencyCode).ToList().FirstOrDefault()?.AgencyId;
                 if (getItemAgency == null)
                 {
-                    bc.StatusId = -1;
-                    bc.StatusMessage = "Unknown Agency Code Detected for Agency Code : " + item.AgencyCode;
-                    return bc;
+                    message.StatusId = -1;
+                    message.StatusMessage = "Unknown Agency Code Detected for Agency Code : " + item.AgencyCode;
+                    return message;
                 }
                 var getItemRevenueId = _context.CollectionRevenues.Where(x => x.RevenueCode == item.RevenueCode).ToList().FirstOrDefault()?.RevenueId;
                 if (getItemRevenueId == null)
                 {
-                    bc.StatusId = -1;
-                    bc.StatusMessage = "Unknown Revenue Code Detected for Revenue Code : " + item.RevenueCode;
-                    return bc;
+                    message.StatusId = -1;
+                    message.StatusMessage = "Unknown Revenue Code Detected for Revenue Code : " + item.RevenueCode;
+                    return message;
                 }
 
                 // The branch comes from the parent report, so this lookup gives the same result on
                 // every pass.
-                var getCollectionBranchCode = _context.CollectionBankBranchs.Where(x => x.BranchCode == collectionReport.BranchCode).ToList().FirstOrDefault()?.BranchId;
+                var getCollectionBranchId = _context.CollectionBankBranchs.Where(x => x.BranchCode == collectionReport.BranchCode).ToList().FirstOrDefault()?.BranchId;
 
-                if (getCollectionBranchCode == null)
+                if (getCollectionBranchId == null)
                 {
-                    bc.StatusId = -1;
-                    bc.StatusMessage = "Unknown Branch Code Detected for Branch Code : " + collectionReport.BranchCode;
-                    return bc;
+                    message.StatusId = -1;
+                    message.StatusMessage = "Unknown Branch Code Detected for Branch Code : " + collectionReport.BranchCode;
+                    return message;
                 }
 
                 // Each reference is suffixed with the item number. For example, ref "ABC" and item
@@ -92,7 +92,7 @@ namespace WebApi.Services
                     AgencyName = item.AgencyName,
                     BankCode = collectionReport.BankCode,
                     BankName = collectionReport.BankName,
-                    BranchId = getCollectionBranchCode,
+                    BranchId = getCollectionBranchId,
                     BranchCode = collectionReport.BranchCode,
                     BranchName = collectionReport.BranchName,
                     ChequeNumber = collectionReport.ChequeNumber,
@@ -151,26 +151,26 @@ namespace WebApi.Services
                 var saveChange = await _context.SaveChangeAsync();
                 if (saveChange > 0)
                 {
-                    bc.StatusId = 1;
-                    bc.StatusMessage = "Record inserted into collections table successfully For Item Payment Code "
+                    message.StatusId = 1;
+                    message.StatusMessage = "Record inserted into collections table successfully For Item Payment Code "
                         + searchPaymentRecordFirst.AssessmentNo + " for Payment Ref. No - "
                         + searchPaymentRecordFirst.PaymentRefNumber;
-                    return bc;
+                    return message;
                 }
 
-                bc.StatusId = -1;
-                bc.StatusMessage = "Unable to inserted record into collections table successfully For Item Payment Code "
+                message.StatusId = -1;
+                message.StatusMessage = "Unable to inserted record into collections table successfully For Item Payment Code "
                     + collectionReport.AssessmentNo + " for Payment Ref. No - "
                     + collectionReport.PaymentRefNumber;
-                return bc;
+                return message;
             }
 
             // Reached when no unsplit unclassified record exists. In that case the records added
             // above are left unsaved.
-            bc.StatusId = -1;
-            bc.StatusMessage = "Payment Ref. No Not Found " + collectionReport.PaymentRefNumber + " Unable to inserted record into collections table successfully For Item Payment Code "
+            message.StatusId = -1;
+            message.StatusMessage = "Payment Ref. No Not Found " + collectionReport.PaymentRefNumber + " Unable to inserted record into collections table successfully For Item Payment Code "
                 + collectionReport.AssessmentNo;
-            return bc;
+            return message;
         }
 
         /// <summary>
@@ -182,9 +182,9 @@ namespace WebApi.Services
         {
             Log.Information($"Trying to insert into road taxes table because AutoReg already been notify of payment details. {System.DateTime.UtcNow}");
 
-            MessageClass bc = new MessageClass();
+            MessageClass message = new MessageClass();
             RoadTaxesDto? result = new RoadTaxesDto();
-            string err = string.Empty;
+            string roadTaxesRecord = string.Empty;
             try
             {
                 // The collection record's AssessmentNo serves as the road-tax transaction
@@ -193,10 +193,10 @@ namespace WebApi.Services
 
                 if (serviceResponse == null)
                 {
-                    bc.StatusId = -1;
-                    bc.StatusMessage = "AutoReg Validation Service Returns Null Value for Transaction Ref. No. : " + transactionRefNo + " and Payment Ref. No - " + item.PaymentRefNumber;
-                    Log.Error(JsonConvert.SerializeObject(bc) ?? "");
-                    return bc;
+                    message.StatusId = -1;
+                    message.StatusMessage = "AutoReg Validation Service Returns Null Value for Transaction Ref. No. : " + transactionRefNo + " and Payment Ref. No - " + item.PaymentRefNumber;
+                    Log.Error(JsonConvert.SerializeObject(message) ?? "");
+                    return message;
                 }
 
 
@@ -206,32 +206,30 @@ namespace WebApi.Services
                 {
                     if (serviceResponse.customerVerification.Amount <= 0)
                     {
-                        bc.StatusId = -1;
-                        bc.StatusMessage = "Amount must be greater than zero for Transaction Ref. No. : " + item.AssessmentNo + " and Payment Ref. No - " + item.PaymentRefNumber;
-                        Log.Error(JsonConvert.SerializeObject(bc) ?? "");
+                        message.StatusId = -1;
+                        message.StatusMessage = "Amount must be greater than zero for Transaction Ref. No. : " + item.AssessmentNo + " and Payment Ref. No - " + item.PaymentRefNumber;
+                        Log.Error(JsonConvert.SerializeObject(message) ?? "");
                         Log.Error(JsonConvert.SerializeObject(serviceResponse) ?? "");
-                        return bc;
+                        return message;
                     }
 
-                    var verifyTransactionDetailsCount = serviceResponse.customerVerification.TransactionDetailsCount == serviceResponse.customerVerification.TransactionDetails.Count;
 
                     // The declared count must equal the number of detail lines received. Otherwise
                     // nothing is stored.
                     if (serviceResponse.customerVerification.TransactionDetailsCount !=
                                 serviceResponse.customerVerification.TransactionDetails.Count)
                     {
-                        bc.StatusId = -1;
-                        bc.StatusMessage = "Inconsistence Transaction Details Count for Transaction Ref. No. : " + item.AssessmentNo + " and Payment Ref. No - " + item.PaymentRefNumber;
-                        Log.Error(JsonConvert.SerializeObject(bc.StatusMessage) ?? "");
+                        message.StatusId = -1;
+                        message.StatusMessage = "Inconsistence Transaction Details Count for Transaction Ref. No. : " + item.AssessmentNo + " and Payment Ref. No - " + item.PaymentRefNumber;
+                        Log.Error(JsonConvert.SerializeObject(message.StatusMessage) ?? "");
                         Log.Error(JsonConvert.SerializeObject(serviceResponse) ?? "");
-                        return bc;
+                        return message;
                     }
 
 
                     var vehicleType = serviceResponse.customerVerification.VehicleType;
                     var vehicleMake = serviceResponse.customerVerification.VehicleMake;
                     var vehicleModel = serviceResponse.customerVerification.VehicleModel;
-                    var vehicleUse = serviceResponse.customerVerification.VehicleUse;
                     var vehicleColor = serviceResponse.customerVerification.VehicleColor;
                     var vehicleNo = serviceResponse.customerVerification.VehicleNo;
                     var vehicleEngineNo = serviceResponse.customerVerification.VehicleEngineNo;
@@ -239,7 +237,6 @@ namespace WebApi.Services
                     var stateRegistered = serviceResponse.customerVerification.StateRegistered;
                     var ownersStateofResidence = serviceResponse.customerVerification.OwnersStateofResidence;
                     var engineCapacity = serviceResponse.customerVerification.EngineCapacity;
-                    var payerAddress = serviceResponse.customerVerification.PayerAddress;
                     var issueDate = serviceResponse.customerVerification.IssueDate;
                     var expiryDate = serviceResponse.customerVerification.ExpiryDate;
                     var transDate = serviceResponse.customerVerification.TransDate;
@@ -256,7 +253,7 @@ namespace WebApi.Services
                         PayerAddress = item.PayerAddress,
                         PaymentRefNumber = item.PaymentRefNumber,
                         TransactionRefNo = transactionRefNo,
-                        Amount = Convert.ToDecimal(serviceResponse.customerVerification.Amount),
+                        Amount = serviceResponse.customerVerification.Amount,
                         RevenueCode = item.RevenueCode,
                         RevenueName = item.RevenueName,
                         AgencyCode = item.AgencyCode,
@@ -330,18 +327,18 @@ namespace WebApi.Services
                             await _context.SaveChangeAsync();
                         }
 
-                        bc.StatusId = 1;
-                        bc.StatusMessage = "Backlog Transaction Successfully Save in Road Taxes Table for Transaction Id : " + item.AssessmentNo + " and Payment Ref. No - " + item.PaymentRefNumber;
-                        Log.Information(JsonConvert.SerializeObject(bc) ?? "");
+                        message.StatusId = 1;
+                        message.StatusMessage = "Backlog Transaction Successfully Save in Road Taxes Table for Transaction Id : " + item.AssessmentNo + " and Payment Ref. No - " + item.PaymentRefNumber;
+                        Log.Information(JsonConvert.SerializeObject(message) ?? "");
 
                         // This overwrites the message logged just above, so the caller receives
                         // the collections-table message.
-                        bc.StatusMessage = "Backlog Transaction Successfully Updated in Collections Table for Transaction Id : " + item.AssessmentNo + " and Payment Ref. No - " + item.PaymentRefNumber;
-                        Log.Information(JsonConvert.SerializeObject(bc) ?? "");
+                        message.StatusMessage = "Backlog Transaction Successfully Updated in Collections Table for Transaction Id : " + item.AssessmentNo + " and Payment Ref. No - " + item.PaymentRefNumber;
+                        Log.Information(JsonConvert.SerializeObject(message) ?? "");
 
-                        err = JsonConvert.SerializeObject(result);
-                        Log.Information(err ?? "");
-                        return bc;
+                        roadTaxesRecord = JsonConvert.SerializeObject(result);
+                        Log.Information(roadTaxesRecord ?? "");
+                        return message;
                     }
                     else
                     {
@@ -356,10 +353,10 @@ namespace WebApi.Services
                             searchCollectionPaymentReport.FirstOrDefault().SentToRoadTaxesTblOn = DateTime.UtcNow;
                             await _context.SaveChangeAsync();
 
-                            bc.StatusId = 1;
-                            bc.StatusMessage = "Backlog Transaction Successfully Updated in Collections Table for Transaction Id : " + item.AssessmentNo + " and Payment Ref. No - " + item.PaymentRefNumber;
-                            Log.Information(JsonConvert.SerializeObject(bc) ?? "");
-                            return bc;
+                            message.StatusId = 1;
+                            message.StatusMessage = "Backlog Transaction Successfully Updated in Collections Table for Transaction Id : " + item.AssessmentNo + " and Payment Ref. No - " + item.PaymentRefNumber;
+                            Log.Information(JsonConvert.SerializeObject(message) ?? "");
+                            return message;
                         }
                     }
                 }
@@ -369,12 +366,12 @@ namespace WebApi.Services
                 // Any exception, including one from a save, is reported as StatusId -1 with the
                 // UTC time and logged at Fatal level.
                 string errorMessage = exception.Output();
-                bc.StatusId = -1;
-                bc.StatusMessage = $"{errorMessage} as at {DateTime.UtcNow}";
-                Log.Fatal(JsonConvert.SerializeObject(bc) ?? "");
-                return bc;
+                message.StatusId = -1;
+                message.StatusMessage = $"{errorMessage} as at {DateTime.UtcNow}";
+                Log.Fatal(JsonConvert.SerializeObject(message) ?? "");
+                return message;
             }
-            return bc;
+            return message;
         }
     }
 }

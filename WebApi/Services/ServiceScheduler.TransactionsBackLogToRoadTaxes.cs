@@ -53,7 +53,7 @@ public partial class ServiceScheduler
                                 b => b.RevenueCode, (a, b) => new{ a, b }).Where(x=>x.a.SentToRoadTaxesTbl==false && x.b.IsActive==true && x.a.AssessmentNo != null).Select(x => new CollectionRoadTaxesReportsDto{
                                     PaymentRefNumber = x.a.PaymentRefNumber,
                                     AssessmentNo = x.a.AssessmentNo,
-                                    Amount=(decimal)x.a.Amount,
+                                    Amount=x.a.Amount,
                                     PayerName=x.a.PayerName,
                                     PayerAddress=x.a.PayerAddress,
                                     RevenueCode=x.a.RevenueCode,
@@ -92,14 +92,13 @@ public partial class ServiceScheduler
                                 foreach(var item in processedSorted)
                                 {
 
-                                        var assessment = item.AssessmentNo;
 
                                         Log.Information($"Service will try to validate Assessment Ref. No - {item.AssessmentNo} and Payment Ref. No - {item.PaymentRefNumber}");
 
                                         // The assessment number is trimmed only for the URL.
                                         // Lookups against RoadTaxesRecords and the issue table use
                                         // the untrimmed value, so stray spaces can stop a match.
-                                        var url = $"{_appSettings.AutoRegServiceBaseUrl}{AppConstants.AutoRegInvoiceMethod}/{assessment.Trim()}/{_appSettings.AutoRegStateCode}";
+                                        var url = $"{_appSettings.AutoRegServiceBaseUrl}{AppConstants.AutoRegInvoiceMethod}/{item.AssessmentNo.Trim()}/{_appSettings.AutoRegStateCode}";
 
                                         client.DefaultRequestHeaders.Accept.Clear();
                                         client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -121,27 +120,27 @@ public partial class ServiceScheduler
                                         {
                                             // .Result blocks the thread until the body is read. A
                                             // body that is not valid JSON is read as no body.
-                                            var result2 =  response.Content.ReadAsStringAsync().Result;
+                                            var errorBody =  response.Content.ReadAsStringAsync().Result;
 
 
-                                            CustomerVerification verifyOneUp = null;
-                                            try { verifyOneUp = JsonConvert.DeserializeObject<CustomerVerification>(result2); } catch (JsonException) { }
+                                            CustomerVerification customerVerification = null;
+                                            try { customerVerification = JsonConvert.DeserializeObject<CustomerVerification>(errorBody); } catch (JsonException) { }
 
-                                            if(verifyOneUp != null)
+                                            if(customerVerification != null)
                                             {
 
                                                     logMessage.StatusId = -1;
-                                                    logMessage.StatusMessage = $"AutoReg Validation Service Returns {verifyOneUp.StatusMessage} for Transaction Ref. No. : {item.AssessmentNo} and Payment Ref. No - {item.PaymentRefNumber}";
+                                                    logMessage.StatusMessage = $"AutoReg Validation Service Returns {customerVerification.StatusMessage} for Transaction Ref. No. : {item.AssessmentNo} and Payment Ref. No - {item.PaymentRefNumber}";
 
                                                     Log.Error(
                                                                     JsonConvert.SerializeObject(logMessage)!
                                                                     );
 
-                                                    Log.Error(JsonConvert.SerializeObject($"{verifyOneUp.StatusMessage} for Transaction Ref. No. : {item.AssessmentNo} and Payment Ref. No - {item.PaymentRefNumber}"));
+                                                    Log.Error(JsonConvert.SerializeObject($"{customerVerification.StatusMessage} for Transaction Ref. No. : {item.AssessmentNo} and Payment Ref. No - {item.PaymentRefNumber}"));
 
 
                                                     //Save to Issue Table
-                                                    if(verifyOneUp.StatusMessage=="Invoice does not exist."){
+                                                    if(customerVerification.StatusMessage=="Invoice does not exist."){
                                                                 var invoiceWithIssue = new RoadTaxesInvoiceWithIssues
                                                                 {
                                                                     TransactionRefNo = item.AssessmentNo,
@@ -155,7 +154,7 @@ public partial class ServiceScheduler
                                                                     AgencyCode = item.AgencyCode,
                                                                     AgencyName = item.AgencyName,
                                                                     CreatedDate = DateTime.Now,
-                                                                    Issue = verifyOneUp.StatusMessage
+                                                                    Issue = customerVerification.StatusMessage
                                                                 };
 
                                                                 // An issue row is added only once per assessment
@@ -215,14 +214,14 @@ public partial class ServiceScheduler
                                         }
 
                                         //Deserializing Json Object Here
-                                        var resultOne = response.Content.ReadAsStringAsync().Result;
+                                        var responseBody = response.Content.ReadAsStringAsync().Result;
 
                                         // A success response is parsed as
                                         // ValidatedAutoRegServiceResponse. If customerVerification
                                         // is missing from the JSON, the Status check below throws
                                         // a NullReferenceException, and the batch ends through the
                                         // catch block.
-                                        var custRes = JsonConvert.DeserializeObject<ValidatedAutoRegServiceResponse>(resultOne);
+                                        var custRes = JsonConvert.DeserializeObject<ValidatedAutoRegServiceResponse>(responseBody);
 
                                         if(custRes==null){
 
@@ -297,8 +296,7 @@ public partial class ServiceScheduler
                                                     // For any other message with Status false, the
                                                     // response goes to InsertIntoRoadTaxesTblOnly, and
                                                     // its MessageClass replaces the running log message.
-                                                    var insert = await InsertIntoRoadTaxesTblOnly(item, custRes);
-                                                    logMessage = insert;
+                                                    logMessage = await InsertIntoRoadTaxesTblOnly(item, custRes);
                                                        Log.Information(
                                                                 JsonConvert.SerializeObject(logMessage)!
                                                                 );
@@ -335,7 +333,6 @@ public partial class ServiceScheduler
                                                                 continue;
                                                             }
 
-                                                            var transactionDetailCountIsConsistence = custRes.customerVerification.TransactionDetailsCount == custRes.customerVerification.TransactionDetails.Count;
 
                                                             // The header count must equal the number of line
                                                             // items returned. For example, a count of 3 with
@@ -358,22 +355,6 @@ public partial class ServiceScheduler
 
                                                             }
 
-                                                            var vType = custRes.customerVerification.VehicleType;
-                                                            var vMe = custRes.customerVerification.VehicleMake;
-                                                            var vModel = custRes.customerVerification.VehicleModel;
-                                                            var vUse = custRes.customerVerification.VehicleUse;
-                                                            var vColor = custRes.customerVerification.VehicleColor;
-                                                            var vNo = custRes.customerVerification.VehicleNo;
-                                                            var vEngNo = custRes.customerVerification.VehicleEngineNo;
-                                                            var vChasNo = custRes.customerVerification.VehicleChasisNo;
-                                                            var vState = custRes.customerVerification.StateRegistered;
-                                                            var steResidence = custRes.customerVerification.OwnersStateofResidence;
-                                                            var engCap = custRes.customerVerification.EngineCapacity;
-                                                            var payr =  custRes.customerVerification.PayerAddress;
-                                                            var vIssuD =  custRes.customerVerification.IssueDate;
-                                                            var ExpD =  custRes.customerVerification.ExpiryDate;
-                                                            var tTransD = custRes.customerVerification.TransDate;
-                                                            var procPoint = custRes.customerVerification.ProcessingPoint;
 
                                                             // Name is taken from the local payer name, or from the
                                                             // service's payer name when the local one is empty.
@@ -385,7 +366,7 @@ public partial class ServiceScheduler
                                                                                                 PayerAddress = item.PayerAddress,
                                                                                                 PaymentRefNumber = item.PaymentRefNumber,
                                                                                                 TransactionRefNo=item.AssessmentNo,
-                                                                                                Amount = Convert.ToDecimal(custRes.customerVerification.Amount),
+                                                                                                Amount = custRes.customerVerification.Amount,
                                                                                                 RevenueCode = item.RevenueCode,
                                                                                                 RevenueName = item.RevenueName,
                                                                                                 AgencyCode = item.AgencyCode,
@@ -393,25 +374,23 @@ public partial class ServiceScheduler
                                                                                                 DateCreated = DateTime.Now,
                                                                                                 TransactionTypeCode = null,
                                                                                                 TransactionTypeName = null,
-                                                                                                VehicleType=vType,
-                                                                                                VehicleMake=vMe,
-                                                                                                VehicleModel = vModel,
-                                                                                                VehicleColor = vColor,
-                                                                                                VehicleNo = vNo,
-                                                                                                VehicleEngineNo = vEngNo,
-                                                                                                VehicleChasisNo = vChasNo,
-                                                                                                StateRegistered = vState,
-                                                                                                OwnersStateofResidence = steResidence,
-                                                                                                EngineCapacity = engCap,
-                                                                                                IssueDate = vIssuD,
-                                                                                                ExpiryDate = ExpD,
-                                                                                                TransDate = tTransD,
-                                                                                                ProcessingPoint = procPoint,
+                                                                                                VehicleType=custRes.customerVerification.VehicleType,
+                                                                                                VehicleMake=custRes.customerVerification.VehicleMake,
+                                                                                                VehicleModel = custRes.customerVerification.VehicleModel,
+                                                                                                VehicleColor = custRes.customerVerification.VehicleColor,
+                                                                                                VehicleNo = custRes.customerVerification.VehicleNo,
+                                                                                                VehicleEngineNo = custRes.customerVerification.VehicleEngineNo,
+                                                                                                VehicleChasisNo = custRes.customerVerification.VehicleChasisNo,
+                                                                                                StateRegistered = custRes.customerVerification.StateRegistered,
+                                                                                                OwnersStateofResidence = custRes.customerVerification.OwnersStateofResidence,
+                                                                                                EngineCapacity = custRes.customerVerification.EngineCapacity,
+                                                                                                IssueDate = custRes.customerVerification.IssueDate,
+                                                                                                ExpiryDate = custRes.customerVerification.ExpiryDate,
+                                                                                                TransDate = custRes.customerVerification.TransDate,
+                                                                                                ProcessingPoint = custRes.customerVerification.ProcessingPoint,
                                                                                                 UniqueReference = SessionNullChecker.ObjectToString(Guid.NewGuid()).Replace("-", "").ToLowerInvariant().Trim()
                                                                                                 };
 
-                                                                // Map object
-                                                                var dto = mapingResult;
 
 
                                                         // An existing RoadTaxesRecords row for this
@@ -419,9 +398,9 @@ public partial class ServiceScheduler
                                                         // forwarded. In that case the payment is only marked
                                                         // as sent, and the existing record gets its notify
                                                         // flags refreshed.
-                                                        var uniqeIdExist = await _context.RoadTaxesRecords.Where(r=>r.TransactionRefNo==item.AssessmentNo).Distinct().ToListAsync().ConfigureAwait(false);
+                                                        var existingRecords = await _context.RoadTaxesRecords.Where(r=>r.TransactionRefNo==item.AssessmentNo).Distinct().ToListAsync().ConfigureAwait(false);
 
-                                                        var recordExists = uniqeIdExist.Any(msg=>msg.TransactionRefNo==item.AssessmentNo);
+                                                        var recordExists = existingRecords.Any(r=>r.TransactionRefNo==item.AssessmentNo);
 
                                                         if(recordExists){ //Record Already Exists
 
@@ -429,21 +408,21 @@ public partial class ServiceScheduler
                                                                         // The CollectionReports update and the notify update
                                                                         // are saved separately. If the second save fails,
                                                                         // the payment is already marked as sent.
-                                                                        var super = await _context.CollectionReports.Where(x=>x.PaymentRefNumber==item.PaymentRefNumber).ToListAsync().ConfigureAwait(false);
+                                                                        var collectionRows = await _context.CollectionReports.Where(x=>x.PaymentRefNumber==item.PaymentRefNumber).ToListAsync().ConfigureAwait(false);
 
-                                                                    if(super.Any())
+                                                                    if(collectionRows.Any())
                                                                     {
-                                                                        super.FirstOrDefault()!.SentToRoadTaxesTbl = true ;
-                                                                        super.FirstOrDefault()!.SentToRoadTaxesTblOn = DateTime.UtcNow;
+                                                                        collectionRows.FirstOrDefault()!.SentToRoadTaxesTbl = true ;
+                                                                        collectionRows.FirstOrDefault()!.SentToRoadTaxesTblOn = DateTime.UtcNow;
                                                                         await _context.SaveChangeAsync();
                                                                     }
 
                                                             // When several records share the assessment number,
                                                             // only the first one is re-flagged.
-                                                            var fetchExistTrxId = uniqeIdExist.Distinct().ToList().FirstOrDefault()!;
-                                                            fetchExistTrxId.NotifyAutoReg = true;
-                                                            fetchExistTrxId.NotifyAutoRegOn = DateTime.UtcNow;
-                                                            fetchExistTrxId.NotifyAutoRegMsg = "";
+                                                            var existingRecord = existingRecords.Distinct().ToList().FirstOrDefault()!;
+                                                            existingRecord.NotifyAutoReg = true;
+                                                            existingRecord.NotifyAutoRegOn = DateTime.UtcNow;
+                                                            existingRecord.NotifyAutoRegMsg = "";
 
                                                             var effectChange = await _context.SaveChangeAsync();
 
@@ -478,33 +457,33 @@ public partial class ServiceScheduler
                                                         if(!recordExists){
 
 
-                                                            var r = _mapper.Map<RoadTaxesRecord>(dto);
+                                                            var roadTaxesRecord = _mapper.Map<RoadTaxesRecord>(mapingResult);
 
-                                                            var obj = _context.RoadTaxesRecords.Add(r);
+                                                            _context.RoadTaxesRecords.Add(roadTaxesRecord);
 
                                                             // The record is saved before its line items are
                                                             // added. The details are written only by the later
                                                             // CollectionReports save, and only when a matching
                                                             // payment row exists.
-                                                            var changeSaved =  await _context.SaveChangeAsync();
+                                                            await _context.SaveChangeAsync();
 
 
-                                                            foreach(var veh in custRes.customerVerification.TransactionDetails)
+                                                            foreach(var detail in custRes.customerVerification.TransactionDetails)
                                                             {
 
-                                                                var roadTaxtxnDetal =  new RoadTaxesTransactionDetailsDto{
+                                                                var transactionDetailsDto =  new RoadTaxesTransactionDetailsDto{
                                                                     TransactionRefNo = custRes.customerVerification.TransactionRefNo,
-                                                                    ProductCode = veh.ProductCode,
-                                                                    ProductName = veh.ProductName,
-                                                                    Amount = veh.ProductAmount,
+                                                                    ProductCode = detail.ProductCode,
+                                                                    ProductName = detail.ProductName,
+                                                                    Amount = detail.ProductAmount,
                                                                     CreationTime=DateTime.Now
                                                                 };
 
-                                                                var txdetlas = _mapper.Map<RoadTaxesTransactionDetails>(roadTaxtxnDetal);
+                                                                var transactionDetails = _mapper.Map<RoadTaxesTransactionDetails>(transactionDetailsDto);
 
                                                                 // AddRange receives a single mapped entity per pass,
                                                                 // so each line item is added on its own.
-                                                                _context.RoadTaxesTransactionDetail.AddRange(txdetlas);
+                                                                _context.RoadTaxesTransactionDetail.AddRange(transactionDetails);
 
                                                             }
 

@@ -37,18 +37,16 @@ namespace WebApi.Services
                 if (!Convert.ToBoolean(_appSettings.AutoRegPaymentNotificationRequire))
                 {
                     _apiResponse.StatusId = (int)ApiResponseStatus.Success;
-                    _apiResponse.StatusMessage = $"Push AutoReg Transactions ToRoadTaxes Tbl In Collections Database Service is not activated for this Merchant. {DateTime.UtcNow}"; ;
+                    _apiResponse.StatusMessage = $"Push AutoReg Transactions ToRoadTaxes Tbl In Collections Database Service is not activated for this Merchant. {DateTime.UtcNow}";
                     Log.Information(JsonConvert.SerializeObject(_apiResponse));
                     return _apiResponse;
                 }
-                DateTime today1 = Convert.ToDateTime(DateTime.Now.ToString("yyyy MM dd", System.Globalization.DateTimeFormatInfo.InvariantInfo));
                 // Only payments from the last 40 days, up to the end of today, are considered. For
                 // example, with a local date of 10 March, the window runs from just before 30
                 // January up to, but not including, 11 March.
                 DateTime monthAgo = Convert.ToDateTime(DateTime.Now.ToString("yyyy MM dd", System.Globalization.DateTimeFormatInfo.InvariantInfo)).AddDays(-40).AddTicks(-40);
                 // This is the exclusive upper bound, so every payment made today is included.
                 DateTime tomorrow = Convert.ToDateTime(DateTime.Now.ToString("yyyy MM dd", System.Globalization.DateTimeFormatInfo.InvariantInfo)).AddDays(1).AddTicks(1);
-                DateTime today = Convert.ToDateTime(DateTime.Now.ToString("yyyy MM dd", System.Globalization.DateTimeFormatInfo.InvariantInfo)).AddDays(-8).AddTicks(-8);
                 // Only collections not yet forwarded, tied to an active revenue code and carrying
                 // an assessment number are selected. At most 50 are taken, newest payment first.
                 // Older rows inside the window wait for later runs.
@@ -60,7 +58,7 @@ namespace WebApi.Services
                                   {
                                       PaymentRefNumber = a.PaymentRefNumber,
                                       AssessmentNo = a.AssessmentNo,
-                                      Amount = (decimal)a.Amount,
+                                      Amount = a.Amount,
                                       PayerName = a.PayerName,
                                       PayerAddress = a.PayerAddress,
                                       RevenueCode = a.RevenueCode,
@@ -81,7 +79,7 @@ namespace WebApi.Services
                     {
                         PaymentRefNumber = a.PaymentRefNumber,
                         AssessmentNo = a.AssessmentNo,
-                        Amount = (decimal)a.Amount,
+                        Amount = a.Amount,
                         PayerName = a.PayerName,
                         PayerAddress = a.PayerAddress,
                         RevenueCode = a.RevenueCode,
@@ -98,11 +96,10 @@ namespace WebApi.Services
                         // by a later run.
                         foreach (var item in filteredlist)
                         {
-                            string assesmentId = item.AssessmentNo;
                             Log.Information($"Service will try to validate Assessment Ref. No - {item.AssessmentNo} and Payment Ref. No - {item.PaymentRefNumber}");
                             // Validation URL: base URL + invoice method + "/" + trimmed assessment
                             // number + "/" + state code.
-                            string startProcess = $"{_appSettings.AutoRegServiceBaseUrl}{AppConstants.AutoRegInvoiceMethod}/{assesmentId.Trim()}/{_appSettings.AutoRegStateCode}";
+                            string invoiceUrl = $"{_appSettings.AutoRegServiceBaseUrl}{AppConstants.AutoRegInvoiceMethod}/{item.AssessmentNo.Trim()}/{_appSettings.AutoRegStateCode}";
                             // Accept is cleared before being added again; otherwise a value would
                             // pile up on the shared client with every item.
                             httpClient.DefaultRequestHeaders.Accept.Clear();
@@ -111,12 +108,12 @@ namespace WebApi.Services
                             // would refuse it. It is added without validation, and only the first
                             // attempt takes effect on the shared client.
                             httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Content-Type", "application/x-www-form-urlencoded; charset=utf-8");
-                            HttpResponseMessage endprocessResult = await httpClient.GetAsync(startProcess);
+                            HttpResponseMessage invoiceResponse = await httpClient.GetAsync(invoiceUrl);
                             // On a non-success HTTP status the body is still read, because the
                             // service can put a status message there.
-                            if (!endprocessResult.IsSuccessStatusCode)
+                            if (!invoiceResponse.IsSuccessStatusCode)
                             {
-                                var responseMessage = endprocessResult.Content.ReadAsStringAsync().Result;
+                                var responseMessage = invoiceResponse.Content.ReadAsStringAsync().Result;
                                 CustomerVerification customerVerification = null;
                                 try { customerVerification = JsonConvert.DeserializeObject<CustomerVerification>(responseMessage); } catch (JsonException) { }
                                 if (customerVerification != null)
@@ -188,8 +185,8 @@ namespace WebApi.Services
                                 continue;
                             }
 
-                            string noCertified = endprocessResult.Content.ReadAsStringAsync().Result;
-                            ValidatedAutoRegServiceResponse? result = JsonConvert.DeserializeObject<ValidatedAutoRegServiceResponse>(noCertified);
+                            string responseBody = invoiceResponse.Content.ReadAsStringAsync().Result;
+                            ValidatedAutoRegServiceResponse? result = JsonConvert.DeserializeObject<ValidatedAutoRegServiceResponse>(responseBody);
 
                             // Deserializing an empty or "null" body gives null. The item is
                             // skipped and stays eligible.
@@ -277,31 +274,14 @@ namespace WebApi.Services
                                 // The declared detail count must equal the number of detail lines
                                 // received. Otherwise nothing is stored and the item is retried
                                 // later.
-                                bool detailFlag = (result.customerVerification.TransactionDetailsCount == result.customerVerification.TransactionDetails.Count);
                                 if (result.customerVerification.TransactionDetailsCount != result.customerVerification.TransactionDetails.Count)
                                 {
                                     _apiResponse.StatusId = (int)ApiResponseStatus.Error;
                                     _apiResponse.StatusMessage = $"Inconsistence Transaction Details Count for Transaction Ref. No. : {item.AssessmentNo} and Payment Ref. No - {item.PaymentRefNumber}";
-                                    Log.Error((JsonConvert.SerializeObject(_apiResponse.StatusMessage)));
+                                    Log.Error(JsonConvert.SerializeObject(_apiResponse.StatusMessage));
                                     Log.Error(JsonConvert.SerializeObject(result));
                                     continue;
                                 }
-                                string vehTypename = result.customerVerification.VehicleType;
-                                string vehMake = result.customerVerification.VehicleMake;
-                                string vehModel = result.customerVerification.VehicleModel;
-                                string vehUse = result.customerVerification.VehicleUse;
-                                string vehColor = result.customerVerification.VehicleColor;
-                                string vehregno = result.customerVerification.VehicleNo;
-                                string vehEngineNo = result.customerVerification.VehicleEngineNo;
-                                string vehChassisno = result.customerVerification.VehicleChasisNo;
-                                string vehRegState = result.customerVerification.StateRegistered;
-                                string vehOwnerState = result.customerVerification.OwnersStateofResidence;
-                                string vehEngineCapacity = result.customerVerification.EngineCapacity;
-                                string payerAddress = result.customerVerification.PayerAddress;
-                                string issue = result.customerVerification.IssueDate;
-                                string expiry = result.customerVerification.ExpiryDate;
-                                string transdate = result.customerVerification.TransDate;
-                                string procpt = result.customerVerification.ProcessingPoint;
 
                                 // Name takes the locally recorded payer name, or the service's
                                 // when the local one is empty. The amount comes from
@@ -314,7 +294,7 @@ namespace WebApi.Services
                                     PayerAddress = item.PayerAddress,
                                     PaymentRefNumber = item.PaymentRefNumber,
                                     TransactionRefNo = item.AssessmentNo,
-                                    Amount = Convert.ToDecimal(result.customerVerification.Amount),
+                                    Amount = result.customerVerification.Amount,
                                     RevenueCode = item.RevenueCode,
                                     RevenueName = item.RevenueName,
                                     AgencyCode = item.AgencyCode,
@@ -322,20 +302,20 @@ namespace WebApi.Services
                                     DateCreated = DateTime.Now,
                                     TransactionTypeCode = null,
                                     TransactionTypeName = null,
-                                    VehicleType = vehTypename,
-                                    VehicleMake = vehMake,
-                                    VehicleModel = vehModel,
-                                    VehicleColor = vehColor,
-                                    VehicleNo = vehregno,
-                                    VehicleEngineNo = vehEngineNo,
-                                    VehicleChasisNo = vehChassisno,
-                                    StateRegistered = vehRegState,
-                                    OwnersStateofResidence = vehOwnerState,
-                                    EngineCapacity = vehEngineCapacity,
-                                    IssueDate = issue,
-                                    ExpiryDate = expiry,
-                                    TransDate = transdate,
-                                    ProcessingPoint = procpt,
+                                    VehicleType = result.customerVerification.VehicleType,
+                                    VehicleMake = result.customerVerification.VehicleMake,
+                                    VehicleModel = result.customerVerification.VehicleModel,
+                                    VehicleColor = result.customerVerification.VehicleColor,
+                                    VehicleNo = result.customerVerification.VehicleNo,
+                                    VehicleEngineNo = result.customerVerification.VehicleEngineNo,
+                                    VehicleChasisNo = result.customerVerification.VehicleChasisNo,
+                                    StateRegistered = result.customerVerification.StateRegistered,
+                                    OwnersStateofResidence = result.customerVerification.OwnersStateofResidence,
+                                    EngineCapacity = result.customerVerification.EngineCapacity,
+                                    IssueDate = result.customerVerification.IssueDate,
+                                    ExpiryDate = result.customerVerification.ExpiryDate,
+                                    TransDate = result.customerVerification.TransDate,
+                                    ProcessingPoint = result.customerVerification.ProcessingPoint,
                                     UniqueReference = SessionNullChecker.ObjectToString(Guid.NewGuid()).Replace("-", "").ToLowerInvariant().Trim()
                                 };
 
@@ -399,14 +379,12 @@ namespace WebApi.Services
 
                                     // The notified total is the collected amount, not the amount
                                     // AutoReg assessed.
-                                    decimal amount = Convert.ToDecimal(item.Amount);
-                                    var Total = amount.ToString("N2").ToString();
                                     // N2 formats with two decimals and group separators, and the
                                     // commas are then removed. For example, 1234.5 becomes
                                     // "1,234.50" and then "1234.50". The result follows the
                                     // current culture, which must use "." for decimals for this
                                     // example to hold.
-                                    var amountconvert = String.Concat(Convert.ToString(Total).Split(',', ','));
+                                    var amountconvert = String.Concat(item.Amount.ToString("N2").Split(','));
                                     // The hash input is the assessment number, then the trimmed
                                     // passkey, then the formatted total, with no separators. Total
                                     // and Customer_id must match these exact strings or the
@@ -514,27 +492,27 @@ namespace WebApi.Services
                                 // with the collection flag.
                                 if (!recordExist)
                                 {
-                                    var reg = _mapper.Map<RoadTaxesRecord>(roadTaxesDto);
-                                    _context.RoadTaxesRecords.Add(reg);
+                                    var roadTaxesRecord = _mapper.Map<RoadTaxesRecord>(roadTaxesDto);
+                                    _context.RoadTaxesRecords.Add(roadTaxesRecord);
 
-                                    foreach (var item3 in result.customerVerification.TransactionDetails)
+                                    foreach (var detail in result.customerVerification.TransactionDetails)
                                     {
 
                                         // The detail lines carry the transaction reference
                                         // returned by AutoReg, which links them to the service's
                                         // own reference.
-                                        RoadTaxesTransactionDetailsDto roadTaxesPDto = new RoadTaxesTransactionDetailsDto
+                                        RoadTaxesTransactionDetailsDto transactionDetailsDto = new RoadTaxesTransactionDetailsDto
                                         {
 
                                             TransactionRefNo = result.customerVerification.TransactionRefNo,
-                                            ProductCode = item3.ProductCode,
-                                            ProductName = item3.ProductName,
-                                            Amount = item3.ProductAmount,
+                                            ProductCode = detail.ProductCode,
+                                            ProductName = detail.ProductName,
+                                            Amount = detail.ProductAmount,
                                             CreationTime = DateTime.Now
                                         };
 
-                                        var detail = _mapper.Map<RoadTaxesTransactionDetails>(roadTaxesPDto);
-                                        _context.RoadTaxesTransactionDetail.AddRange(detail);
+                                        var transactionDetails = _mapper.Map<RoadTaxesTransactionDetails>(transactionDetailsDto);
+                                        _context.RoadTaxesTransactionDetail.AddRange(transactionDetails);
                                     }
 
                                     jsonpayload = JsonConvert.SerializeObject(roadTaxesDto);
@@ -563,14 +541,12 @@ namespace WebApi.Services
                                     // The same signature steps as in the existing-record branch.
                                     // Keep both copies identical, or the two paths will send
                                     // different totals or hashes.
-                                    decimal amount1 = Convert.ToDecimal(item.Amount);
-                                    var Total1 = amount1.ToString("N2").ToString();
-                                    var amountconvert1 = String.Concat(Convert.ToString(Total1).Split(',', ','));
+                                    var amountconvert1 = String.Concat(item.Amount.ToString("N2").Split(','));
                                     var StrHash1 = String.Concat(item.AssessmentNo, _appSettings.AutoRegPasskey.Trim(), amountconvert1);
                                     var hashValue1 = HashValuesExtention.CreateSHA512(StrHash1);
-                                    var hashValueSHA5121 = JsonConvert.SerializeObject(hashValue1);
+                                    var hashValueSHA512 = JsonConvert.SerializeObject(hashValue1);
                                     Log.Information($"Service will now process to notify AutoReg with Payment Details for Assessment Ref. No - {item.AssessmentNo} with Payment Ref. No - {item.PaymentRefNumber}");
-                                    Log.Information($"This is the BaseUrl - {_appSettings.AutoRegServiceBaseUrl} & hashValueSHA512 generated is this - {hashValueSHA5121}");
+                                    Log.Information($"This is the BaseUrl - {_appSettings.AutoRegServiceBaseUrl} & hashValueSHA512 generated is this - {hashValueSHA512}");
 
                                     string dt1 = item.PaymentDate.ToString("yyyy-MM-dd", System.Globalization.DateTimeFormatInfo.InvariantInfo);
 
@@ -690,7 +666,7 @@ namespace WebApi.Services
                 else
                 {
                     _apiResponse.StatusId = (int)ApiResponseStatus.Success;
-                    _apiResponse.StatusMessage = $"No AutoReg Transaction(s) Found to Push to Road Taxes Table. {DateTime.UtcNow}"; ;
+                    _apiResponse.StatusMessage = $"No AutoReg Transaction(s) Found to Push to Road Taxes Table. {DateTime.UtcNow}";
                     Log.Information(JsonConvert.SerializeObject(_apiResponse));
                     return _apiResponse;
                 }

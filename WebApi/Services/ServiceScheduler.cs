@@ -73,7 +73,7 @@ namespace WebApi.Services
         }
         
         #region ==================   RoadWorthinessServices   ===============================
-        private static string RemoveAllNonLetterCharacters(string text)
+        private static string KeepLettersDigitsAndWhitespace(string text)
         {
             // Keeps letters, digits and whitespace in their original order. For example, "AB-12
             // c!" becomes "AB12 c".
@@ -92,7 +92,6 @@ namespace WebApi.Services
         {
             Log.Information($"Push UnSpecify Agency Payment Details To Assessment Repository Job Started successfully As At  - {DateTime.UtcNow}");
             MessageClass _messageClass = new MessageClass();
-            string ModifiedBy = string.Empty;
 
             Response<NormalizedPaymentResponse> paymentResponse = new Response<NormalizedPaymentResponse>();
 
@@ -331,7 +330,6 @@ namespace WebApi.Services
         {
             Log.Information($"Push Payment(s) With Payment/Invoice/Assessment Code/Ref. Details To Assessment Repository Job Started successfully As At  - {DateTime.UtcNow}");
             MessageClass _messageClass = new MessageClass();
-            string ModifiedBy = string.Empty;
 
             Response<string> response = new Response<string>();
             DateTime PdmsStartTime = Convert.ToDateTime(_appSettings.PDMSStartDate);
